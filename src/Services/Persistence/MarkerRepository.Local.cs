@@ -1,0 +1,26 @@
+namespace ElreRo.Desktop.Services.Persistence
+
+{
+    /// <summary>
+
+    /// What terminating LOCAL step 1 achieved.  It records how the step finished, what the delete reported,
+    /// and how many marker channels were written out of how many.
+
+    ///
+
+    /// The marker counts are a TALLY of a primitive's own bool.  They are NOT a balance verdict.
+
+    /// </summary>
+
+    public sealed record LocalTerminationResult(
+
+        LocalTerminationOutcome Outcome,
+
+        DeleteResult Delete,
+
+        int MarkerChannelsWritten,
+
+        int MarkerChannelsTotal)
+    {
+    }
+}
