@@ -57,7 +57,7 @@ namespace ElreRo.Desktop
             }
 
             var session = await AuthService.RestoreAsync();
-            if (session == AuthService.SessionCheck.Valid)
+            if (session == RestoreResult.Restored)
                 ShowShell();
             else
                 ShowLogin();
@@ -97,7 +97,7 @@ namespace ElreRo.Desktop
             // Runs only after the consent above has been stored or at least accepted for this run,
             // so the computer is never registered before the user agreed.
             var session = await AuthService.RestoreAsync();
-            if (session == AuthService.SessionCheck.Valid) ShowShell();
+            if (session == RestoreResult.Restored) ShowShell();
             else ShowLogin();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using ElreRo.Desktop.Views;
 
 namespace ElreRo.Desktop.Guard;
 

@@ -1,3 +1,5 @@
+using ElreRo.Desktop.Guard;
+
 namespace ElreRo.Desktop.Views;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using ElreRo.Desktop.IntelSearch;
 
 namespace ElreRo.Desktop.Views;
 
@@ -15,20 +14,9 @@ public static class PageRegistry
     private static readonly Dictionary<string, Func<UserControl>> Factories = new(StringComparer.Ordinal)
     {
         ["dashboard"] = () => new DashboardView(),
-        ["intelsearch"] = CreateIntelSearch,
-        ["services"] = () => new ServicesHubView(),
-        ["cloning"] = () => new ServicePageView(ServicePageCatalog.Cloning),
-        ["tuning"] = () => new ServicePageView(ServicePageCatalog.Tuning),
-        ["pinimmo"] = () => new PinImmoView(),
-        ["airbag"] = () => new ServicePageView(ServicePageCatalog.Airbag),
-        ["tcu"] = () => new TcuImmoView(),
-        ["freecheck"] = () => new ServicePageView(ServicePageCatalog.FreeCheck),
-        ["universal"] = () => new UniversalDecoderView(),
-        ["vagcoding"] = () => new VagCodingView(),
         ["database"] = () => new DatabaseView(),
         ["files"] = () => new MyFilesView(),
         ["support"] = () => new SupportView(),
-        ["settings"] = () => new SettingsView(),
     };
 
     /// <summary>Every key with a real view.</summary>
@@ -49,20 +37,5 @@ public static class PageRegistry
         }
 
         return factory();
-    }
-
-    /// <summary>Builds the console, consuming any query the dashboard's search box handed over.</summary>
-    private static UserControl CreateIntelSearch()
-    {
-        var view = new IntelSearchView();
-        // Take consumes the handed-over query, so it pre-fills one console only; FindName reaches
-        // the XAML-named box.
-        if (SearchHandoff.Take() is { } query
-            && view.FindName("QueryBox") is TextBox queryBox)
-        {
-            queryBox.Text = query;
-        }
-
-        return view;
     }
 }

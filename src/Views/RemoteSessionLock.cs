@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using ElreRo.Desktop.ViewModels;
+using ElreRo.Desktop.Guard;
 
 namespace ElreRo.Desktop.Views;
 
@@ -198,7 +198,7 @@ public static class RemoteSessionLock
             // Left unhandled; the session change only triggers an immediate re-check.
             _window.Dispatcher.BeginInvoke(
                 System.Windows.Threading.DispatcherPriority.Send,
-                new Action(Watch.CheckNow));
+                new Action(() => Watch.CheckNow()));
             return nint.Zero;
         }
 

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
-using ElreRo.Desktop.ViewModels;
+using ElreRo.Desktop.Guard;
 
 namespace ElreRo.Desktop.Views;
 
@@ -50,9 +50,9 @@ public sealed class SystemRemoteSessionProbe : IRemoteSessionProbe
     /// another.
     /// </summary>
     public RemoteSessionFacts Read() => new(
-        RemoteSession: Metric(SmRemoteSession),
+        RemoteSessionMetric: Metric(SmRemoteSession),
         ClientProtocol: ClientProtocol(),
-        RemoteControl: Metric(SmRemoteControl),
+        RemoteControlMetric: Metric(SmRemoteControl),
         IncomingAnyDesk: IncomingAnyDesk());
 
     /// <summary>
