@@ -7,6 +7,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using ElreRo.Desktop.Services.Persistence;
 
 namespace ElreRo.Desktop.Services;
 
@@ -25,11 +26,23 @@ public static class AuthService
     /// </summary>
     private static readonly HttpClient Http = CreateClient();
 
+    private static SessionVault? _vault;
+
+    /// <summary>
+    /// The session vault of the process: "Remember me" saves through it, the start-up restore loads
+    /// through it and sign-out terminates the token through it. Replaced only where DPAPI is missing.
+    /// </summary>
+    public static SessionVault Vault
+    {
+        get => _vault ??= SessionVaultFactory.CreateDefault();
+        set => _vault = value;
+    }
+
     private static HttpClient CreateClient()
     {
         var client = new HttpClient
         {
-            BaseAddress = new Uri("https://www.dallemex.fr/"),
+            BaseAddress = SiteAddress.Root,
             Timeout = TimeSpan.FromSeconds(20),
         };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("MILELIX-DALLEMEX-Desktop/0.1");
@@ -111,8 +124,9 @@ public static class AuthService
     /// </summary>
     public static async Task<RestoreResult> RestoreAsync(CancellationToken ct = default)
     {
-        var stored = SessionStore.Load();
-        if (stored is null)
+        // A revoked, blocked or unreadable session counts as none and is not restored.
+        var stored = Vault.Load();
+        if (stored.Status != LoadStatus.Loaded)
         {
             return RestoreResult.NoSession;
         }
@@ -120,7 +134,7 @@ public static class AuthService
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, "index.php?route=api/client/auth/me");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", stored.Value.Token);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", stored.Token!);
             request.Headers.Add("X-Device-Id", DeviceIdentity.Current);
             using var response = await Http.SendAsync(request, ct);
 
@@ -128,7 +142,7 @@ public static class AuthService
             // saved copy.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                SessionStore.Delete();
+                Vault.DeleteFile();
                 return RestoreResult.Rejected;
             }
 
@@ -138,7 +152,7 @@ public static class AuthService
             {
                 var firstName = root.GetProperty("data").GetProperty("customer")
                     .GetProperty("first_name").GetString();
-                Session.Start(stored.Value.Token, firstName);
+                Session.Start(stored.Token!, firstName);
                 return RestoreResult.Restored;
             }
 
@@ -164,9 +178,10 @@ public static class AuthService
     {
         var token = Session.AccessToken;
         Session.Clear();
-        SessionStore.Delete();
-        // With no token in memory there is nothing to revoke on the server.
-        if (string.IsNullOrEmpty(token)) { return; }
+        // With no token in memory there is nothing to revoke, locally or on the server.
+        if (string.IsNullOrEmpty(token)) { Vault.DeleteFile(); return; }
+        // Records the revocation and removes the saved copy, so the token is never restored again.
+        Vault.Terminate(token);
 
         try
         {

@@ -19,9 +19,11 @@ public static class DeviceIdentity
 
     private static string Compute()
     {
-        // Falls back to the machine name when the registry value is missing or is not a string.
-        var machine = Registry.GetValue(
-            @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string
+        // Falls back to the machine name when the registry value is missing or is not a string,
+        // and off Windows, where there is no registry.
+        var machine = (OperatingSystem.IsWindows()
+            ? Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string
+            : null)
             ?? Environment.MachineName;
         // The prefix makes the hash specific to this app, so the same machine yields a different
         // value anywhere else that hashes the raw id.

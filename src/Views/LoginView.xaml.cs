@@ -11,8 +11,8 @@ namespace ElreRo.Desktop.Views;
 /// <summary>Code-behind for the dark-yellow sign-in view; raises <see cref="SignedIn"/> once a session is active.</summary>
 public partial class LoginView : UserControl
 {
-    private const string ForgotUrl = "https://www.partsportal.example/index.php?route=account/forgotten";
-    private const string RegisterUrl = "https://www.partsportal.example/index.php?route=account/register";
+    private const string ForgotUrl = "https://" + AppLinks.SiteHost + "/index.php?route=account/forgotten";
+    private const string RegisterUrl = "https://" + AppLinks.SiteHost + "/index.php?route=account/register";
 
     /// <summary>Raised on a successful login.</summary>
     public event EventHandler? SignedIn;
@@ -81,12 +81,12 @@ public partial class LoginView : UserControl
                 // does not leave a re-usable token on disk. No password is ever stored.
                 if (RememberBox.IsChecked == true && Session.AccessToken is { } token)
                 {
-                    SessionStore.Save(token, Session.FirstName);
+                    AuthService.Vault.Save(token, Session.FirstName ?? string.Empty);
                 }
                 else
                 {
                     // An unchecked box also removes any session saved by an earlier sign-in.
-                    SessionStore.Delete();
+                    AuthService.Vault.DeleteFile();
                 }
 
                 // Both password fields are cleared before SignedIn fires, so the text does not
@@ -128,5 +128,5 @@ public partial class LoginView : UserControl
     private void Register_Click(object sender, RoutedEventArgs e) => Open(RegisterUrl);
 
     private void Privacy_Click(object sender, RoutedEventArgs e) =>
-        AppLinks.OpenSiteLink("https://www.partsportal.example/privacy-policy");
+        AppLinks.OpenSiteLink(AppLinks.PrivacyPolicyUrl);
 }

@@ -77,7 +77,7 @@ namespace ElreRo.Desktop.Views
         }
 
         private void Privacy_Click(object sender, RoutedEventArgs e)
-            => AppLinks.OpenSiteLink("https://www.vendor.example/privacy-policy");
+            => AppLinks.OpenSiteLink(AppLinks.PrivacyPolicyUrl);
 
         /// <summary>Raised after sign-out so the host can swap back to the login surface.</summary>
         public event EventHandler? SignedOut;

@@ -1,0 +1,68 @@
+// The company site's stand-in: builds the web app and dispatches `/index.php?route=...` to the route handlers.
+using System.Text.Json;
+
+namespace ElreRo.Site;
+
+public static class SiteApp
+{
+    public const string DefaultUrl = "http://127.0.0.1:5080";
+
+    /// <summary>The route handlers, by the value of <c>route</c>.</summary>
+    private static readonly Dictionary<string, Func<HttpContext, SiteStore, Task<IResult>>> Routes = new(StringComparer.Ordinal)
+    {
+        ["api/client/auth/login"] = AuthRoutes.LoginAsync,
+        ["api/client/auth/me"] = AuthRoutes.MeAsync,
+        ["api/client/auth/logout"] = AuthRoutes.LogoutAsync,
+    };
+
+    /// <summary>
+    /// Builds the site over the data files in <paramref name="dataFolder"/> (default: data/ beside the program).
+    /// <c>--urls</c> in <paramref name="args"/> changes the address.
+    /// </summary>
+    public static WebApplication Create(string[] args, string? dataFolder = null)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
+        builder.Logging.ClearProviders();
+        if (builder.Configuration["urls"] is null)
+            builder.WebHost.UseUrls(DefaultUrl);
+
+        var store = new SiteStore(dataFolder ?? Path.Combine(AppContext.BaseDirectory, "data"));
+        builder.Services.AddSingleton(store);
+
+        var app = builder.Build();
+        app.MapMethods("/index.php", new[] { "GET", "POST" }, async (HttpContext context, SiteStore site) =>
+        {
+            var route = context.Request.Query["route"].ToString();
+            return Routes.TryGetValue(route, out var handler)
+                ? await handler(context, site)
+                : Error(StatusCodes.Status404NotFound, "not_found", "Unknown route.");
+        });
+        return app;
+    }
+
+    /// <summary>The store of a built site, for a test's own calls (such as giving a user tokens).</summary>
+    public static SiteStore Store(WebApplication app) => app.Services.GetRequiredService<SiteStore>();
+
+    public static IResult Ok(object data) => Results.Json(new { ok = true, data });
+
+    public static IResult Error(int status, string code, string message)
+        => Results.Json(new { ok = false, error = new { code, message } }, statusCode: status);
+
+    /// <summary>The request's JSON body, or null when it is missing or not an object.</summary>
+    public static async Task<JsonElement?> ReadJsonAsync(HttpRequest request)
+    {
+        try
+        {
+            var document = await JsonDocument.ParseAsync(request.Body);
+            return document.RootElement.ValueKind == JsonValueKind.Object ? document.RootElement : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+}
