@@ -523,8 +523,8 @@ public sealed class IntelSearchModel : System.ComponentModel.INotifyPropertyChan
     {
         var fields = match.Fields
             .Select(f => new ResultField(
-                Label: IntelSearchInput.CleanForDisplay(f.Label, MaxLabelLength),
-                Value: IntelSearchInput.CleanForDisplay(f.Value, MaxValueLength)))
+                label: IntelSearchInput.CleanForDisplay(f.Label, MaxLabelLength),
+                value: IntelSearchInput.CleanForDisplay(f.Value, MaxValueLength)))
             .Where(f => f.Label.Length > 0 || f.Value.Length > 0)
             .Take(MaxFieldsPerMatch)
             .ToArray();
@@ -548,16 +548,16 @@ public sealed class IntelSearchModel : System.ComponentModel.INotifyPropertyChan
         if (title.Length == 0) title = "Result";
 
         return new IntelSearchMatch(
-            Title: title,
-            Fields: fields,
-            Tags: tags,
-            Lists: lists,
-            Confidence: match.Confidence,
-            Layout: match.Layout,
-            Headline: IntelSearchInput.CleanForDisplay(match.Headline, MaxTitleLength),
-            Subline: IntelSearchInput.CleanForDisplay(match.Subline, MaxTitleLength),
-            OpenQuery: IntelSearchInput.CleanForDisplay(match.OpenQuery, MaxValueLength),
-            Note: IntelSearchInput.CleanForDisplay(match.Note, MaxValueLength));
+            title: title,
+            fields: fields,
+            tags: tags,
+            lists: lists,
+            confidence: match.Confidence,
+            layout: match.Layout,
+            headline: IntelSearchInput.CleanForDisplay(match.Headline, MaxTitleLength),
+            subline: IntelSearchInput.CleanForDisplay(match.Subline, MaxTitleLength),
+            openQuery: IntelSearchInput.CleanForDisplay(match.OpenQuery, MaxValueLength),
+            note: IntelSearchInput.CleanForDisplay(match.Note, MaxValueLength));
     }
 
     /// <summary>Cleans one list the same way matches' fields are cleaned:
@@ -592,12 +592,12 @@ public sealed class IntelSearchModel : System.ComponentModel.INotifyPropertyChan
         // sent count makes cut negative.
         var cut = list.Total - list.Items.Count;
         return new ResultList(
-            Heading: heading,
-            Items: unique.Take(MaxListItems),
-            Total: unique.Length + cut,
-            MayBeIncomplete: list.MayBeIncomplete,
-            Kind: list.Kind,
-            Media: fromMap);
+            heading: heading,
+            items: unique.Take(MaxListItems),
+            total: unique.Length + cut,
+            mayBeIncomplete: list.MayBeIncomplete,
+            kind: list.Kind,
+            media: fromMap);
     }
 
     private void SetState(IntelSearchState state, FailureKind failure, NotFoundReason reason = NotFoundReason.Unknown)

@@ -46,7 +46,7 @@ public static class IntelSearchTexts
     public const string OpenRowHint = "Search this reference";
 
     public const string BuyButton = "Buy tokens";
-    public const string BuyHint = "Opens the token packs on ecu-shop.example";
+    public const string BuyHint = "Opens the token packs on " + ElreRo.Desktop.Services.Update.AppLinks.SiteHost;
     public const string BalanceUnknown = "Your token balance could not be read right now.";
     public const string FreeLimitLabel = "Free limit";
 

@@ -149,7 +149,7 @@ public sealed class TokenBalanceModel : System.ComponentModel.INotifyPropertyCha
     {
         // With no access tier known, a fixed shop page is opened; otherwise the BuyUrl the server
         // gave for this account is used.
-        var url = _access.Tier == default(AccessTier) ? "https://www.ecu-shop.example/ecu-services" : _access.BuyUrl;
+        var url = _access.Tier == default(AccessTier) ? IntelSearchAccess.ShopUrl : _access.BuyUrl;
         return AppLinks.OpenSiteLink(url);
     }
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using ElreRo.Desktop.Guard;
 using ElreRo.Desktop.IntelSearch;
 
 namespace ElreRo.Desktop.Views;

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using ElreRo.Desktop.IntelSearch;
 
 namespace ElreRo.Desktop.Views;
 
@@ -14,9 +15,11 @@ public static class PageRegistry
     private static readonly Dictionary<string, Func<UserControl>> Factories = new(StringComparer.Ordinal)
     {
         ["dashboard"] = () => new DashboardView(),
+        ["intelsearch"] = CreateIntelSearch,
         ["database"] = () => new DatabaseView(),
         ["files"] = () => new MyFilesView(),
         ["support"] = () => new SupportView(),
+        ["settings"] = () => new SettingsView(),
     };
 
     /// <summary>Every key with a real view.</summary>
@@ -37,5 +40,20 @@ public static class PageRegistry
         }
 
         return factory();
+    }
+
+    /// <summary>Builds the console, consuming any query the dashboard's search box handed over.</summary>
+    private static UserControl CreateIntelSearch()
+    {
+        var view = new IntelSearchView();
+        // Take consumes the handed-over query, so it pre-fills one console only; FindName reaches
+        // the XAML-named box.
+        if (SearchHandoff.Take() is { } query
+            && view.FindName("QueryBox") is TextBox queryBox)
+        {
+            queryBox.Text = query;
+        }
+
+        return view;
     }
 }

@@ -1,5 +1,6 @@
 // The company site's stand-in: builds the web app and dispatches `/index.php?route=...` to the route handlers.
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace ElreRo.Site;
 
@@ -13,6 +14,9 @@ public static class SiteApp
         ["api/client/auth/login"] = AuthRoutes.LoginAsync,
         ["api/client/auth/me"] = AuthRoutes.MeAsync,
         ["api/client/auth/logout"] = AuthRoutes.LogoutAsync,
+        ["api/client/intel/search"] = IntelRoutes.SearchAsync,
+        ["api/client/intel/balance"] = IntelRoutes.BalanceAsync,
+        ["api/client/ecu_photo/get"] = IntelRoutes.PhotoAsync,
     };
 
     /// <summary>
@@ -32,6 +36,8 @@ public static class SiteApp
 
         var store = new SiteStore(dataFolder ?? Path.Combine(AppContext.BaseDirectory, "data"));
         builder.Services.AddSingleton(store);
+        // Absent, not null: the client's readers tell a missing member from a broken one.
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull);
 
         var app = builder.Build();
         app.MapMethods("/index.php", new[] { "GET", "POST" }, async (HttpContext context, SiteStore site) =>

@@ -23,6 +23,9 @@ public sealed class SiteStore
 
     public string DataFolder { get; }
 
+    /// <summary>Each free member's searches, by email (IntelSearch's quota).</summary>
+    public ConcurrentDictionary<string, List<DateTimeOffset>> FreeSearches { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Reads a data file of the site (camelCase JSON).</summary>
     public T Load<T>(string name)
         => JsonSerializer.Deserialize<T>(File.ReadAllBytes(Path.Combine(DataFolder, name)), JsonSerializerOptions.Web)!;

@@ -166,7 +166,7 @@ namespace ElreRo.Desktop.Services.IntelSearchHttp
         }
 
         /// <summary>Reads the body chunk by chunk, refusing the moment it crosses <paramref name="limit"/> rather than buffering the whole thing first.</summary>
-        private static async Task<byte[]?> ReadCappedAsync(HttpContent content, int limit, CancellationToken cancellationToken)
+        internal static async Task<byte[]?> ReadCappedAsync(HttpContent content, int limit, CancellationToken cancellationToken)
         {
             // The stream is disposed on an early return too, so an abandoned oversized body does
             // not keep the connection busy.

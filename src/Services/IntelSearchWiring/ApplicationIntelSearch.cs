@@ -22,10 +22,10 @@ namespace ElreRo.Desktop.Services.IntelSearchWiring
     public static class ApplicationIntelSearch
     {
         /// <summary>
-        /// The site URI Windows points the search service at.  The route paths live in ONE place per surface --
+        /// The site URI Windows points the search service at: the one site-root setting, <see cref="SiteAddress"/>.  The route paths live in ONE place per surface --
         /// the counter route in IntelSearchHttpSettings, the photo route in EcuPhotoHttpSettings -- never restated here.
         /// </summary>
-        public static readonly Uri SiteRoot = new("https://www.workshop-portal.example/");
+        public static readonly Uri SiteRoot = SiteAddress.Root;
 
         /// <summary>Wiring behind <see cref="Service"/> -- one per process, shared by every tab and click (see <see cref="Service"/>).</summary>
         public static IntelSearchHttpSettings Settings { get; } = IntelSearchHttpSettings.ForSite(SiteRoot);

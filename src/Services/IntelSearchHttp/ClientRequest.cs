@@ -1,0 +1,88 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ElreRo.Desktop.Services.IntelSearchHttp;
+
+/// <summary>Supplies the credentials for the next request, or null when nobody is signed in.</summary>
+public interface IClientCredentialSource
+{
+    ClientCredentials? Current();
+}
+
+/// <summary>What stopped an authenticated call before a reply could be read; <see cref="None"/> when nothing did.</summary>
+public enum ClientCallFault
+{
+    None,
+
+    /// <summary>No credentials: nothing was sent.</summary>
+    SignedOut,
+
+    /// <summary>The credential source itself failed: nothing was sent.</summary>
+    CredentialsUnreadable,
+
+    Network,
+
+    /// <summary>The per-call deadline ran out.</summary>
+    Timeout,
+
+    /// <summary>The body went over the reply cap.</summary>
+    TooLarge,
+}
+
+/// <summary>The outcome of one authenticated call: a status and its body text, or the fault.</summary>
+public readonly record struct ClientCall(ClientCallFault Fault, HttpStatusCode Status = 0, string Body = "");
+
+/// <summary>
+/// The one way the site's client routes are called: credentials read at the call, both headers
+/// sent, one deadline over the whole call, the body read up to a cap. Every fault becomes a
+/// <see cref="ClientCall"/>; only the caller's own cancellation is thrown.
+/// </summary>
+public static class ClientRequest
+{
+    public static async Task<ClientCall> SendAsync(
+        HttpClient client,
+        IClientCredentialSource credentialSource,
+        Func<HttpRequestMessage> request,
+        TimeSpan deadline,
+        int responseByteLimit,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        ClientCredentials? credentials;
+        try { credentials = credentialSource.Current(); }
+        catch (Exception) { return new ClientCall(ClientCallFault.CredentialsUnreadable); }
+        if (credentials is null) return new ClientCall(ClientCallFault.SignedOut);
+
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        limit.CancelAfter(deadline);
+        try
+        {
+            using var message = request();
+            message.Headers.Authorization = new("Bearer", credentials.Token);
+            message.Headers.TryAddWithoutValidation("X-Device-Id", credentials.DeviceId);
+            using var response = await client
+                .SendAsync(message, HttpCompletionOption.ResponseHeadersRead, limit.Token)
+                .ConfigureAwait(false);
+            if (response.Content.Headers.ContentLength > responseByteLimit)
+                return new ClientCall(ClientCallFault.TooLarge, response.StatusCode);
+            var bytes = await HttpEcuPhotoSource.ReadCappedAsync(response.Content, responseByteLimit, limit.Token)
+                .ConfigureAwait(false);
+            return bytes is null
+                ? new ClientCall(ClientCallFault.TooLarge, response.StatusCode)
+                : new ClientCall(ClientCallFault.None, response.StatusCode, Encoding.UTF8.GetString(bytes));
+        }
+        catch (OperationCanceledException)
+        {
+            if (cancellationToken.IsCancellationRequested) throw;
+            return new ClientCall(ClientCallFault.Timeout);
+        }
+        catch (Exception)
+        {
+            return new ClientCall(ClientCallFault.Network);
+        }
+    }
+}
