@@ -43,7 +43,7 @@ public sealed class FormField : INotifyPropertyChanged
     /// </summary>
     public string Placeholder { get; }
 
-    /// <summary>Which part of the cascade this field carries. <see cref="FieldRole.Plain"/> for extras.</summary>
+    /// <summary>Which part of the cascade this field carries. <see cref="FieldRole.None"/> for extras.</summary>
     public FieldRole Role { get; }
 
     /// <summary>Current choices, in display order. Never null.</summary>

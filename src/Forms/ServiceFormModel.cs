@@ -314,7 +314,7 @@ public sealed class ServiceFormModel : INotifyPropertyChanged
     {
         // Plain fields never enter the draft, the same rule CanSubmit uses.
         var selections = _fields
-            .Where(f => f.Role != FieldRole.Plain && f.Selected != null)
+            .Where(f => f.Role != FieldRole.None && f.Selected != null)
             .Select(f => new DraftSelection(f.Label, f.Selected))
             .ToArray();
 
@@ -389,7 +389,7 @@ public sealed class ServiceFormModel : INotifyPropertyChanged
 
     private bool AllFieldsChosen()
     {
-        return _fields.All(f => f.Role == FieldRole.Plain || f.Selected != null);
+        return _fields.All(f => f.Role == FieldRole.None || f.Selected != null);
     }
 
     private bool AllRequiredFilesValid()

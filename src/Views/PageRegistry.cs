@@ -16,6 +16,11 @@ public static class PageRegistry
     {
         ["dashboard"] = () => new DashboardView(),
         ["intelsearch"] = CreateIntelSearch,
+        ["services"] = () => new ServicesHubView(),
+        ["cloning"] = () => new ServicePageView(ServicePageCatalog.Cloning),
+        ["tuning"] = () => new ServicePageView(ServicePageCatalog.Tuning),
+        ["airbag"] = () => new ServicePageView(ServicePageCatalog.Airbag),
+        ["freecheck"] = () => new ServicePageView(ServicePageCatalog.FreeCheck),
         ["database"] = () => new DatabaseView(),
         ["files"] = () => new MyFilesView(),
         ["support"] = () => new SupportView(),
