@@ -3,6 +3,10 @@ using System.Text;
 
 namespace ElreRo.Desktop.VagCoding;
 
+/// <summary>
+/// One label/value cell in the VIN and check grids; Kind and State drive how the view styles
+/// it.
+/// </summary>
 public sealed record VagCell(string Label, string Value, VagCellKind Kind, VagCellState State);
 
 public sealed record VagVinResult(bool Ok, string Error, string Vin, string PlatformCode,

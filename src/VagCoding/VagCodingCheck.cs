@@ -4,12 +4,6 @@ using System.Collections.Generic;
 namespace ElreRo.Desktop.VagCoding
 {
     /// <summary>
-    /// One label/value cell in the VIN and check grids; Kind and State drive how the view styles
-    /// it.
-    /// </summary>
-    public sealed record VagCell(string Key, string Value, VagCellKind Kind, VagCellState State);
-
-    /// <summary>
     /// Snapshot of one analysis run; Platform is null when the VIN's platform code is not in the
     /// catalogue.
     /// </summary>
