@@ -21,6 +21,7 @@ public static class PageRegistry
         ["tuning"] = () => new ServicePageView(ServicePageCatalog.Tuning),
         ["airbag"] = () => new ServicePageView(ServicePageCatalog.Airbag),
         ["freecheck"] = () => new ServicePageView(ServicePageCatalog.FreeCheck),
+        ["universal"] = () => new UniversalDecoderView(),
         ["vagcoding"] = () => new VagCodingView(),
         ["database"] = () => new DatabaseView(),
         ["files"] = () => new MyFilesView(),

@@ -17,6 +17,7 @@ public static class SiteApp
         ["api/client/intel/search"] = IntelRoutes.SearchAsync,
         ["api/client/intel/balance"] = IntelRoutes.BalanceAsync,
         ["api/client/ecu_photo/get"] = IntelRoutes.PhotoAsync,
+        ["api/client/universal_immo_decoder/catalog"] = DecoderRoutes.CatalogAsync,
     };
 
     /// <summary>

@@ -46,6 +46,12 @@ internal static class TestSite
 
     public static void Ensure() => _ = App.Value;
 
+    /// <summary>
+    /// The app reads its site root once, so the stand-in starts before any test can touch it.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartFirst() => Ensure();
+
     private static WebApplication Start()
     {
         var app = SiteApp.Create(new[] { "--urls", "http://127.0.0.1:0" });

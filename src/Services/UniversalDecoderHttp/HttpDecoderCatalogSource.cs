@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using ElreRo.Desktop.Services.IntelSearchHttp;
+using ElreRo.Desktop.UniversalDecoder;
+
+namespace ElreRo.Desktop.Services.UniversalDecoderHttp;
+
+/// <summary>
+/// The decoder catalogue over the site's universal_immo_decoder/catalog route. A catalogue once
+/// read is kept, so every caller of the shared source sees the same one without asking again.
+/// </summary>
+public sealed class HttpDecoderCatalogSource : IDecoderCatalogSource, IDisposable
+{
+    public const string RoutePathAndQuery = "index.php?route=api/client/universal_immo_decoder/catalog";
+
+    /// <summary>The largest catalogue reply accepted, in bytes.</summary>
+    public const int ResponseByteLimit = 1024 * 1024;
+
+    private readonly HttpClient _client;
+    private readonly IntelSearchHttpSettings _settings;
+    private readonly IClientCredentialSource _credentials;
+    private DecoderCatalogReply? _kept;
+
+    public HttpDecoderCatalogSource(Uri siteRoot, IClientCredentialSource credentials, HttpMessageHandler? handler = null)
+    {
+        _settings = IntelSearchHttpSettings.ForSite(siteRoot);
+        _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
+        _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+    }
+
+    public async Task<DecoderCatalogReply> GetCatalogAsync(CancellationToken cancellationToken)
+    {
+        if (_kept is { } kept) return kept;
+        var uri = _settings.Route(RoutePathAndQuery);
+        var call = await ClientRequest.SendAsync(_client, _credentials, () => new HttpRequestMessage(HttpMethod.Get, uri),
+            _settings.Deadline, ResponseByteLimit, cancellationToken).ConfigureAwait(false);
+        DecoderCatalogReply reply;
+        if (call.Fault == ClientCallFault.SignedOut || call.Status == HttpStatusCode.Unauthorized)
+            reply = new DecoderCatalogReply(DecoderCatalogOutcome.SignInRequired);
+        else if (call.Fault is ClientCallFault.Network or ClientCallFault.Timeout || (int)call.Status >= 500)
+            reply = new DecoderCatalogReply(DecoderCatalogOutcome.Unavailable);
+        else if (call.Fault != ClientCallFault.None || call.Status != HttpStatusCode.OK)
+            reply = new DecoderCatalogReply(DecoderCatalogOutcome.Failed);
+        else
+            reply = new DecoderCatalogReply(DecoderCatalogOutcome.Completed, Read(call.Body));
+        if (reply.Outcome == DecoderCatalogOutcome.Completed) _kept = reply;
+        return reply;
+    }
+
+    public void Dispose() => _client.Dispose();
+
+    /// <summary>
+    /// <c>{"ok":true,"data":{"brands":[{key,name,units:[{key,label}]}],"units":[{key,title,memory,target,service,comments}]}}</c>;
+    /// anything else is no catalogue. Entries without a key are skipped.
+    /// </summary>
+    internal static DecoderCatalog? Read(string body)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(body, new JsonDocumentOptions { MaxDepth = 16 });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True
+                || !root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object)
+                return null;
+            var brands = Objects(data, "brands")
+                .Where(b => Text(b, "key").Length > 0)
+                .Select(b => new DecoderBrand(Text(b, "key"), Text(b, "name"),
+                    Objects(b, "units").Where(u => Text(u, "key").Length > 0)
+                        .Select(u => new DecoderChoice(Text(u, "key"), Text(u, "label"))).ToList()))
+                .ToList();
+            var units = Objects(data, "units")
+                .Where(u => Text(u, "key").Length > 0)
+                .Select(u => new DecoderUnit(Text(u, "key"), Text(u, "title"), Text(u, "memory"), Text(u, "target"),
+                    Text(u, "service"), Text(u, "comments")))
+                .ToList();
+            return new DecoderCatalog(brands, units);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    private static IEnumerable<JsonElement> Objects(JsonElement parent, string name)
+        => parent.TryGetProperty(name, out var list) && list.ValueKind == JsonValueKind.Array
+            ? list.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object).ToList()
+            : Enumerable.Empty<JsonElement>();
+
+    private static string Text(JsonElement parent, string name)
+        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : "";
+}
