@@ -19,6 +19,7 @@ public static class PageRegistry
         ["services"] = () => new ServicesHubView(),
         ["cloning"] = () => new ServicePageView(ServicePageCatalog.Cloning),
         ["tuning"] = () => new ServicePageView(ServicePageCatalog.Tuning),
+        ["pinimmo"] = () => new PinImmoView(),
         ["airbag"] = () => new ServicePageView(ServicePageCatalog.Airbag),
         ["freecheck"] = () => new ServicePageView(ServicePageCatalog.FreeCheck),
         ["universal"] = () => new UniversalDecoderView(),

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using ElreRo.Desktop.PinImmo;
 using Microsoft.Win32;

@@ -123,7 +123,7 @@ public partial class PinImmoView : UserControl
         // A sender without a slot tag, or an index past the current slot count, is ignored, so an
         // outdated template item cannot reach the model.
         if (sender is not FrameworkElement element
-            || element.Tag is not Forms.FileSlot slot
+            || element.Tag is not PinImmoSlot slot
             || slot.Index >= Model.Slots.Count)
         {
             return;
@@ -147,7 +147,7 @@ public partial class PinImmoView : UserControl
     private void Remove_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement element
-            || element.Tag is not Forms.FileSlot slot
+            || element.Tag is not PinImmoSlot slot
             || slot.Index >= Model.Slots.Count)
         {
             return;

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
+using ElreRo.Desktop.PinImmo;
 using ElreRo.Desktop.Guard;
 using ElreRo.Desktop.Services;
 using Microsoft.Win32;

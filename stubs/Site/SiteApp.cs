@@ -18,6 +18,8 @@ public static class SiteApp
         ["api/client/intel/balance"] = IntelRoutes.BalanceAsync,
         ["api/client/ecu_photo/get"] = IntelRoutes.PhotoAsync,
         ["api/client/universal_immo_decoder/catalog"] = DecoderRoutes.CatalogAsync,
+        ["api/client/pin_immo/catalog"] = PinImmoRoutes.CatalogAsync,
+        ["api/client/pin_immo/analyze"] = PinImmoRoutes.AnalyzeAsync,
     };
 
     /// <summary>

@@ -26,6 +26,9 @@ public sealed class SiteStore
     /// <summary>Each free member's searches, by email (IntelSearch's quota).</summary>
     public ConcurrentDictionary<string, List<DateTimeOffset>> FreeSearches { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Analyses run per "email|day" (PIN/IMMO's daily limit).</summary>
+    public ConcurrentDictionary<string, int> DailyRuns { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Reads a data file of the site (camelCase JSON).</summary>
     public T Load<T>(string name)
         => JsonSerializer.Deserialize<T>(File.ReadAllBytes(Path.Combine(DataFolder, name)), JsonSerializerOptions.Web)!;

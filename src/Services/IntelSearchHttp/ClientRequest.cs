@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -85,4 +88,24 @@ public static class ClientRequest
             return new ClientCall(ClientCallFault.Network);
         }
     }
+}
+
+/// <summary>Reading the site's <c>{"ok":true,"data":…}</c> replies: a member that is missing or of another kind reads as nothing.</summary>
+public static class SiteJson
+{
+    public static bool Data(JsonElement root, out JsonElement data)
+    {
+        data = default;
+        return root.ValueKind == JsonValueKind.Object
+            && root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True
+            && root.TryGetProperty("data", out data) && data.ValueKind == JsonValueKind.Object;
+    }
+
+    public static IEnumerable<JsonElement> Objects(JsonElement parent, string name)
+        => parent.TryGetProperty(name, out var list) && list.ValueKind == JsonValueKind.Array
+            ? list.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object).ToArray()
+            : Enumerable.Empty<JsonElement>();
+
+    public static string Text(JsonElement parent, string name)
+        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : string.Empty;
 }

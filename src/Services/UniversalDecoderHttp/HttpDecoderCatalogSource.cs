@@ -65,19 +65,17 @@ public sealed class HttpDecoderCatalogSource : IDecoderCatalogSource, IDisposabl
         {
             using var document = JsonDocument.Parse(body, new JsonDocumentOptions { MaxDepth = 16 });
             var root = document.RootElement;
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True
-                || !root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object)
-                return null;
-            var brands = Objects(data, "brands")
-                .Where(b => Text(b, "key").Length > 0)
-                .Select(b => new DecoderBrand(Text(b, "key"), Text(b, "name"),
-                    Objects(b, "units").Where(u => Text(u, "key").Length > 0)
-                        .Select(u => new DecoderChoice(Text(u, "key"), Text(u, "label"))).ToList()))
+            if (!SiteJson.Data(root, out var data)) return null;
+            var brands = SiteJson.Objects(data, "brands")
+                .Where(b => SiteJson.Text(b, "key").Length > 0)
+                .Select(b => new DecoderBrand(SiteJson.Text(b, "key"), SiteJson.Text(b, "name"),
+                    SiteJson.Objects(b, "units").Where(u => SiteJson.Text(u, "key").Length > 0)
+                        .Select(u => new DecoderChoice(SiteJson.Text(u, "key"), SiteJson.Text(u, "label"))).ToList()))
                 .ToList();
-            var units = Objects(data, "units")
-                .Where(u => Text(u, "key").Length > 0)
-                .Select(u => new DecoderUnit(Text(u, "key"), Text(u, "title"), Text(u, "memory"), Text(u, "target"),
-                    Text(u, "service"), Text(u, "comments")))
+            var units = SiteJson.Objects(data, "units")
+                .Where(u => SiteJson.Text(u, "key").Length > 0)
+                .Select(u => new DecoderUnit(SiteJson.Text(u, "key"), SiteJson.Text(u, "title"), SiteJson.Text(u, "memory"), SiteJson.Text(u, "target"),
+                    SiteJson.Text(u, "service"), SiteJson.Text(u, "comments")))
                 .ToList();
             return new DecoderCatalog(brands, units);
         }
@@ -86,12 +84,4 @@ public sealed class HttpDecoderCatalogSource : IDecoderCatalogSource, IDisposabl
             return null;
         }
     }
-
-    private static IEnumerable<JsonElement> Objects(JsonElement parent, string name)
-        => parent.TryGetProperty(name, out var list) && list.ValueKind == JsonValueKind.Array
-            ? list.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object).ToList()
-            : Enumerable.Empty<JsonElement>();
-
-    private static string Text(JsonElement parent, string name)
-        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : "";
 }
