@@ -21,6 +21,7 @@ public static class PageRegistry
         ["tuning"] = () => new ServicePageView(ServicePageCatalog.Tuning),
         ["pinimmo"] = () => new PinImmoView(),
         ["airbag"] = () => new ServicePageView(ServicePageCatalog.Airbag),
+        ["tcu"] = () => new TcuImmoView(),
         ["freecheck"] = () => new ServicePageView(ServicePageCatalog.FreeCheck),
         ["universal"] = () => new UniversalDecoderView(),
         ["vagcoding"] = () => new VagCodingView(),

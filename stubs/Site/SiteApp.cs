@@ -20,6 +20,14 @@ public static class SiteApp
         ["api/client/universal_immo_decoder/catalog"] = DecoderRoutes.CatalogAsync,
         ["api/client/pin_immo/catalog"] = PinImmoRoutes.CatalogAsync,
         ["api/client/pin_immo/analyze"] = PinImmoRoutes.AnalyzeAsync,
+        ["api/client/tcu_immo/form_options"] = TcuRoutes.FormOptionsAsync,
+        ["api/client/tcu_immo/units_catalog"] = TcuRoutes.UnitsCatalogAsync,
+        ["api/client/tcu_immo/access"] = TcuRoutes.AccessAsync,
+        ["api/client/tcu_immo/preflight"] = TcuRoutes.PreflightAsync,
+        ["api/client/tcu_immo/action"] = TcuRoutes.ActionAsync,
+        ["api/client/tcu_immo/dispatch"] = TcuRoutes.DispatchAsync,
+        ["api/client/tcu_immo/status"] = TcuRoutes.StatusAsync,
+        ["api/client/tcu_immo/download"] = TcuRoutes.DownloadAsync,
     };
 
     /// <summary>

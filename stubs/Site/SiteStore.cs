@@ -36,6 +36,8 @@ public sealed class SiteStore
     public SiteUser? FindUser(string email, string password)
         => _users.TryGetValue(email, out var user) && user.Password == password ? user : null;
 
+    public SiteUser? FindByEmail(string email) => _users.GetValueOrDefault(email);
+
     /// <summary>Issues a new token for the user on that device.</summary>
     public string Issue(SiteUser user, string deviceId)
     {

@@ -36,8 +36,8 @@ public enum ClientCallFault
     TooLarge,
 }
 
-/// <summary>The outcome of one authenticated call: a status and its body text, or the fault.</summary>
-public readonly record struct ClientCall(ClientCallFault Fault, HttpStatusCode Status = 0, string Body = "");
+/// <summary>The outcome of one authenticated call: a status and its body as text and as bytes, or the fault.</summary>
+public readonly record struct ClientCall(ClientCallFault Fault, HttpStatusCode Status = 0, string Body = "", byte[]? Bytes = null);
 
 /// <summary>
 /// The one way the site's client routes are called: credentials read at the call, both headers
@@ -76,7 +76,7 @@ public static class ClientRequest
                 .ConfigureAwait(false);
             return bytes is null
                 ? new ClientCall(ClientCallFault.TooLarge, response.StatusCode)
-                : new ClientCall(ClientCallFault.None, response.StatusCode, Encoding.UTF8.GetString(bytes));
+                : new ClientCall(ClientCallFault.None, response.StatusCode, Encoding.UTF8.GetString(bytes), bytes);
         }
         catch (OperationCanceledException)
         {
