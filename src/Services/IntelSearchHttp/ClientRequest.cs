@@ -46,6 +46,10 @@ public readonly record struct ClientCall(ClientCallFault Fault, HttpStatusCode S
 /// </summary>
 public static class ClientRequest
 {
+    /// <summary>One fixed client per surface: the given handler or the default one, and no timeout of its own (each call has its deadline).</summary>
+    public static HttpClient CreateClient(HttpMessageHandler? handler)
+        => new(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+
     public static async Task<ClientCall> SendAsync(
         HttpClient client,
         IClientCredentialSource credentialSource,

@@ -22,7 +22,7 @@ public sealed class HttpIntelSearchService : IIntelSearchService, IDisposable
     {
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        _client = new HttpClient(handler ?? CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _client = ClientRequest.CreateClient(handler);
     }
 
     public bool IsDemo => false;

@@ -51,7 +51,7 @@ public sealed class HttpTokenBalanceSource : ITokenBalanceSource, IDisposable
     {
         _settings = IntelSearchHttpSettings.ForSite(siteRoot);
         _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _client = ClientRequest.CreateClient(handler);
     }
 
     public async Task<BalanceReply> GetAsync(CancellationToken cancellationToken)

@@ -42,7 +42,7 @@ public sealed class HttpPinImmoCatalogSource : IPinImmoCatalogSource, IDisposabl
     {
         _settings = IntelSearchHttpSettings.ForSite(siteRoot);
         _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _client = ClientRequest.CreateClient(handler);
     }
 
     public async Task<PinImmoCatalogReply> GetAsync(CancellationToken cancellationToken)
@@ -131,7 +131,7 @@ public sealed class HttpPinImmoService : IPinImmoService, IDisposable
     {
         _settings = IntelSearchHttpSettings.ForSite(siteRoot, Deadline);
         _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _client = ClientRequest.CreateClient(handler);
     }
 
     public async Task<PinImmoAnalyzeReply> AnalyzeAsync(PinImmoRequest request, CancellationToken cancellationToken)

@@ -35,7 +35,7 @@ public sealed class HttpTcuImmoClient : IDisposable
     {
         _settings = IntelSearchHttpSettings.ForSite(siteRoot, Deadline);
         _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _client = ClientRequest.CreateClient(handler);
     }
 
     /// <summary>The client the application shares, over the site root and the session.</summary>

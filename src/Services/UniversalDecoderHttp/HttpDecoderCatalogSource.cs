@@ -31,7 +31,7 @@ public sealed class HttpDecoderCatalogSource : IDecoderCatalogSource, IDisposabl
     {
         _settings = IntelSearchHttpSettings.ForSite(siteRoot);
         _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-        _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
+        _client = ClientRequest.CreateClient(handler);
     }
 
     public async Task<DecoderCatalogReply> GetCatalogAsync(CancellationToken cancellationToken)
