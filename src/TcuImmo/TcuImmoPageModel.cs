@@ -84,13 +84,6 @@ public sealed class TcuImmoFieldInput : INotifyPropertyChanged
 /// </summary>
 public sealed class TcuImmoPageModel : INotifyPropertyChanged
 {
-    private static readonly IReadOnlyDictionary<string, string> OperationLabels = new Dictionary<string, string>(StringComparer.Ordinal)
-    {
-        ["get_immo_data"] = "Get IMMO data",
-        ["edit_immo_data"] = "Edit IMMO data",
-        ["clone_transfer"] = "Clone / Transfer",
-    };
-
     private readonly HttpTcuImmoClient _client;
     private readonly IPollDelay _delay;
     private readonly Func<DateTimeOffset> _clock;
@@ -168,7 +161,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
     public IReadOnlyList<TcuImmoRow> UnitRows => _unit is null ? Array.Empty<TcuImmoRow>() : TcuImmoTexts.UnitRows(_unit);
 
     public IReadOnlyList<TcuImmoOperationChoice> Operations => _unit?.Operations
-        .Select(o => new TcuImmoOperationChoice(o, OperationLabels[o])).ToArray() ?? Array.Empty<TcuImmoOperationChoice>();
+        .Select(o => new TcuImmoOperationChoice(o, TcuImmoTexts.OperationLabel(o))).ToArray() ?? Array.Empty<TcuImmoOperationChoice>();
 
     /// <summary>Choosing an operation starts the access check.</summary>
     public string? SelectedOperation
@@ -240,7 +233,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
 
     public IReadOnlyList<TcuImmoRow> DecisionRows => _decision is null || _unit is null
         ? Array.Empty<TcuImmoRow>()
-        : TcuImmoTexts.DecisionRows(_decision, _unit.Title, OperationLabels.GetValueOrDefault(_operation ?? string.Empty, string.Empty));
+        : TcuImmoTexts.DecisionRows(_decision, _unit.Title, _operation is null ? string.Empty : TcuImmoTexts.OperationLabel(_operation));
 
     public IReadOnlyList<TcuImmoCard> FileCards => _decision is null
         ? Array.Empty<TcuImmoCard>()
@@ -357,7 +350,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
     /// <summary>Loads the catalogue; a failed load says why.</summary>
     public async Task LoadAsync()
     {
-        LoadMessage = "Loading…";
+        LoadMessage = TcuImmoTexts.Waiting;
         RaiseAll();
         try
         {

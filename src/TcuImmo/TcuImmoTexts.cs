@@ -301,6 +301,15 @@ public static class TcuImmoTexts
 		};
 	}
 
+	/// <summary>The operation picker's label for an operation key; an unknown key shows as it is.</summary>
+	public static string OperationLabel(string operation) => operation switch
+	{
+		"get_immo_data" => "Get IMMO data",
+		"edit_immo_data" => "Edit IMMO data",
+		"clone_transfer" => "Clone / Transfer",
+		_ => operation
+	};
+
 	public static string SuccessTitle(string? operation) => operation switch
 	{
 		"clone_transfer" => CloneCompleted,

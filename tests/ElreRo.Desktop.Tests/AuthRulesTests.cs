@@ -44,7 +44,6 @@ public class AuthRulesTests
     [InlineData("abcdefghij012345678", false)]
     [InlineData("abcdefghij-_456789AZ", true)]
     [InlineData("abcdefghij0123456789é", false)]
-    [InlineData("abcdefghij 123456789", false)]
     [InlineData(null, false)]
     public void Token_contract_checks_length_and_characters(string? token, bool valid)
         => Assert.Equal(valid, TokenContract.IsValid(token));

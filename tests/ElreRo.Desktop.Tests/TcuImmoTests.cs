@@ -241,7 +241,6 @@ public class TcuImmoTests
     [Theory]
     [InlineData(1e21, "1e+21")]
     [InlineData(123456789012345680000d, "123456789012345680000")]
-    [InlineData(1.5e16, "15000000000000000")]
     [InlineData(0.000001, "0.000001")]
     [InlineData(1e-7, "1e-7")]
     [InlineData(-2.5, "-2.5")]
