@@ -205,7 +205,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
             var reply = await _client.CheckAccessAsync(keys, _closed.Token);
             // A reply for a choice the user has left since is dropped.
             if (keys.Context != Keys()?.Context) return;
-            _access = reply.Access ?? (reply.Outcome == TcuImmoOutcome.Ok ? null : new TcuImmoAccess(false, string.Empty, string.Empty, null, Array.Empty<TcuImmoChip>(), Array.Empty<string>()));
+            _access = reply.Access ?? (reply.Outcome == TcuImmoOutcome.Ok ? null : TcuImmoAccess.None);
             IsAllowed = reply.IsAllowed;
             _status = reply.Outcome == TcuImmoOutcome.Ok ? TcuImmoStatusLine.Empty : new TcuImmoStatusLine(TcuImmoTexts.ErrorText(reply), TcuImmoTone.Error);
         }

@@ -58,12 +58,13 @@ public static class PinImmoRoutes
         // Access: billing answers unpaid, so a token-consuming operation needs tokens a test gave the user.
         var consumes = policy.GetProperty("consumes_token").GetBoolean();
         var limit = policy.GetProperty("daily_limit").GetInt32();
-        var today = site.DailyRuns.GetOrAdd(user.Email + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd"), 0);
+        var day = user.Email + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var today = site.DailyRuns.GetOrAdd(day, 0);
         if (today >= limit)
             return Refused(StatusCodes.Status429TooManyRequests, "daily_limit", "The daily limit of this operation is reached.", Access(site, user, "daily_limit", limit, today));
         if (consumes && !site.TrySpend(user, 1))
             return Refused(StatusCodes.Status402PaymentRequired, "no_tokens", "This analysis uses 1 token. Buy a token pack on the site.", Access(site, user, "no_tokens", limit, today));
-        today = site.DailyRuns.AddOrUpdate(user.Email + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd"), 1, (_, n) => n + 1);
+        today = site.DailyRuns.AddOrUpdate(day, 1, (_, n) => n + 1);
 
         var unitRows = new List<object> { new { label = "Unit", value = unit.GetProperty("title").GetString() } };
         var immo = new List<object>();
