@@ -21,8 +21,9 @@ public sealed record LoginResult(bool Success, string? ErrorCode, string? Messag
 public static class AuthService
 {
     /// <summary>
-    /// A single client serves every call, so all requests share its base address, its 20-second
-    /// timeout and its user agent.
+    /// A single client serves every call, so all requests share its 20-second timeout and its user
+    /// agent. Each request is addressed from <see cref="SiteAddress.Root"/>, so a refused root sends
+    /// nothing.
     /// </summary>
     private static readonly HttpClient Http = CreateClient();
 
@@ -42,7 +43,6 @@ public static class AuthService
     {
         var client = new HttpClient
         {
-            BaseAddress = SiteAddress.Root,
             Timeout = TimeSpan.FromSeconds(20),
         };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("MILELIX-DALLEMEX-Desktop/0.1");
@@ -67,7 +67,7 @@ public static class AuthService
                 device_id = DeviceIdentity.Current,
             });
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, "index.php?route=api/client/auth/login")
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(SiteAddress.Root, "index.php?route=api/client/auth/login"))
             {
                 Content = new StringContent(payload, System.Text.Encoding.UTF8, "application/json"),
             };
@@ -101,6 +101,11 @@ public static class AuthService
             var serverMessage = error.TryGetProperty("message", out var m) ? m.GetString() : null;
             return new LoginResult(false, code, MapError(code, serverMessage));
         }
+        catch (ArgumentException)
+        {
+            // SiteAddress refused the site root setting, so the password was not sent.
+            return new LoginResult(false, "site_root", "The site address must be https, or http on this computer.");
+        }
         catch (HttpRequestException)
         {
             return new LoginResult(false, "network", "Cannot reach the server. Check your internet connection.");
@@ -133,7 +138,7 @@ public static class AuthService
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "index.php?route=api/client/auth/me");
+            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(SiteAddress.Root, "index.php?route=api/client/auth/me"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", stored.Token!);
             request.Headers.Add("X-Device-Id", DeviceIdentity.Current);
             using var response = await Http.SendAsync(request, ct);
@@ -160,7 +165,8 @@ public static class AuthService
             // saved file for the next start.
             return RestoreResult.Rejected;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        // A refused site root sends nothing and, like an unreachable site, keeps the saved copy.
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ArgumentException)
         {
             return RestoreResult.Offline;
         }
@@ -185,15 +191,15 @@ public static class AuthService
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "index.php?route=api/client/auth/logout");
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(SiteAddress.Root, "index.php?route=api/client/auth/logout"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             request.Headers.Add("X-Device-Id", DeviceIdentity.Current);
             using var response = await Http.SendAsync(request, ct);
             // Failure here is not shown: the local session is already closed.
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ArgumentException)
         {
-            // Offline logout is still valid for the current app session.
+            // Offline logout, or a refused site root, is still valid for the current app session.
         }
     }
 

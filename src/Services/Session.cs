@@ -17,7 +17,7 @@ public static class Session
     public static bool IsSignedIn => !string.IsNullOrEmpty(AccessToken);
 
     /// <summary>
-    /// Holds the token in memory only. Writing it to disk is SessionStore's job.
+    /// Holds the token in memory only. Writing it to disk is AuthService.Vault's job (a SessionVault).
     /// </summary>
     public static void Start(string accessToken, string? firstName)
     {

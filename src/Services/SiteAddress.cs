@@ -1,4 +1,5 @@
 using System;
+using ElreRo.Desktop.Services.IntelSearchHttp;
 
 namespace ElreRo.Desktop.Services;
 
@@ -12,8 +13,12 @@ public static class SiteAddress
 
     public const string Default = "https://www.dallemex.fr/";
 
-    /// <summary>Read once, when first asked for.</summary>
-    public static Uri Root { get; } = new(
+    /// <summary>
+    /// The root, checked by the one site-root rule of <see cref="IntelSearchHttpSettings.ForSite"/> each time it
+    /// is asked for, so sign-in and every other surface get the same root or the same refusal.
+    /// </summary>
+    /// <exception cref="ArgumentException">A root that the rule refuses, such as http off this machine.</exception>
+    public static Uri Root => IntelSearchHttpSettings.ForSite(new Uri(
         Environment.GetEnvironmentVariable(Variable) is { Length: > 0 } configured ? configured : Default,
-        UriKind.Absolute);
+        UriKind.RelativeOrAbsolute)).SiteRoot;
 }

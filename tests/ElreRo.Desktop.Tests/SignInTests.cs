@@ -28,6 +28,27 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task A_plain_http_site_root_off_this_machine_is_refused_before_the_password_is_sent()
+    {
+        TestSite.Ensure();
+        Session.Clear();
+        var loopback = Environment.GetEnvironmentVariable(SiteAddress.Variable);
+        Environment.SetEnvironmentVariable(SiteAddress.Variable, "http://example.invalid/");
+        try
+        {
+            Assert.Throws<ArgumentException>(() => SiteAddress.Root);
+            var refused = await AuthService.LoginAsync(TestSite.Email, TestSite.Password);
+            Assert.Equal("site_root", refused.ErrorCode);
+            Assert.False(Session.IsSignedIn);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(SiteAddress.Variable, loopback);
+        }
+        Assert.True((await AuthService.LoginAsync(TestSite.Email, TestSite.Password)).Success);
+    }
+
+    [Fact]
     public async Task Sign_out_revokes_the_token_at_the_site_and_locally()
     {
         await TestSite.SignInAsync();

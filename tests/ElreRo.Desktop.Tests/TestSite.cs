@@ -47,7 +47,7 @@ internal static class TestSite
     public static void Ensure() => _ = App.Value;
 
     /// <summary>
-    /// The app reads its site root once, so the stand-in starts before any test can touch it.
+    /// Some surfaces keep the site root they first read, so the stand-in starts before any test can touch it.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void StartFirst() => Ensure();

@@ -24,8 +24,6 @@ public sealed class FileMarkerChannel : IRevocationMarkerChannel
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "ELRERO", "revoked.json");
 
-    public string Name => "file";
-
     public bool TryAdd(string tokenHash, DateTimeOffset nowUtc)
     {
         try

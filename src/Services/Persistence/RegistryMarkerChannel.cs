@@ -23,8 +23,6 @@ public sealed class RegistryMarkerChannel : IRevocationMarkerChannel
         _subKeyPath = subKeyPath;
     }
 
-    public string Name => "registry";
-
     public bool TryAdd(string tokenHash, DateTimeOffset nowUtc)
     {
         try

@@ -59,8 +59,6 @@ public enum MarkerReadState
 /// <summary>A place where revoked token hashes are recorded and looked up.</summary>
 public interface IRevocationMarkerChannel
 {
-    string Name { get; }
-
     /// <summary>Records the hash; false when it could not be recorded.</summary>
     bool TryAdd(string tokenHash, DateTimeOffset nowUtc);
 

@@ -11,7 +11,7 @@ namespace ElreRo.Desktop.Services.Update;
 ///
 /// <para>The acceptance is versioned: the version is the policy's <i>Last updated</i> date, so
 /// when the policy changes every employee is asked once more. The acceptance and its moment are
-/// recorded in a small file next to the sign-in session.</para>
+/// recorded in a small file of their own, apart from the sign-in session.</para>
 /// </summary>
 public static class PrivacyConsent
 {
@@ -36,7 +36,7 @@ public static class PrivacyConsent
     public const string FullPolicyText = "Read the full Privacy Policy";
 
     /// <summary>
-    /// Local Application Data \ MILELIX-DALLEMEX, next to the sign-in session.
+    /// Local Application Data \ MILELIX-DALLEMEX; the sign-in session is kept in ELRERO (see LocalSessionFile).
     /// </summary>
     public static string StorePath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
