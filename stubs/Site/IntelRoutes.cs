@@ -28,6 +28,10 @@ public static class IntelRoutes
         if (user is null) return Task.FromResult(AuthRoutes.Unauthorized());
 
         var query = Normalize(context.Request.Query["q"].ToString());
+        // A refused query is no search, so it spends nothing.
+        if (query.Length < 4) return Task.FromResult(NotFound("reference_too_short"));
+        if (query.Contains('*')) return Task.FromResult(NotFound("wildcard_not_supported_yet"));
+
         var tokens = site.Balance(user);
         // A member without tokens spends one free search per request, while any are left.
         var (used, resetsIn, allowed) = FreeQuota(site, user, spend: tokens == 0);
@@ -37,10 +41,8 @@ public static class IntelRoutes
                 statusCode: StatusCodes.Status402PaymentRequired));
         }
 
-        if (query.Length < 4) return Task.FromResult(NotFound("reference_too_short"));
-        if (query.Contains('*')) return Task.FromResult(NotFound("wildcard_not_supported_yet"));
-
-        foreach (var ecu in site.Load<List<EcuRecord>>("ecus.json"))
+        var ecus = site.Load<List<EcuRecord>>("ecus.json");
+        foreach (var ecu in ecus)
         {
             var sw = ecu.Software.FirstOrDefault(s => Normalize(s.Sw) == query);
             var type = Normalize(ecu.Hw) == query ? "hw" : Normalize(ecu.PartNumber) == query ? "pn" : sw is not null ? "sw" : null;
@@ -62,6 +64,54 @@ public static class IntelRoutes
                 references = new { part_number = ecu.PartNumber, hw = ecu.Hw, sw = sw?.Sw },
                 intel = new { hw_distribution = shown.Select(s => new { sw = s.Sw, photo = s.Photo, original_file = s.OriginalFile }) },
                 access = Access(tokens, used, resetsIn, ecu.Software.Count, shown.Count),
+            }));
+        }
+
+        // A family answers with its models, a model with its ECUs (one node per manufacturer reference).
+        var family = ecus.Where(e => Normalize(e.EcuFamily) == query).ToList();
+        if (family.Count > 0)
+        {
+            var models = family.Select(e => e.EcuModel).OfType<string>().Distinct().ToList();
+            return Task.FromResult(Results.Json(new
+            {
+                status = "ok",
+                outcome = new { found = true },
+                result_type = "family_root",
+                query = new { normalized = query, type_detected = "family" },
+                confidence = "very_high",
+                title = family[0].EcuFamily,
+                count = models.Count,
+                nodes = models.Select(m => new { label = m, family = family[0].EcuFamily }),
+                access = Access(tokens, used, resetsIn),
+            }));
+        }
+
+        var model = ecus.Where(e => Normalize(e.EcuModel) == query).ToList();
+        if (model.Count > 0)
+        {
+            return Task.FromResult(Results.Json(new
+            {
+                status = "ok",
+                outcome = new { found = true },
+                result_type = "ecu_model",
+                query = new { normalized = query, type_detected = "model" },
+                confidence = "very_high",
+                title = model[0].EcuModel,
+                nodes = model.GroupBy(e => e.ManufacturerRef).Select(node =>
+                {
+                    var pns = node.Select(e => e.PartNumber).OfType<string>().Distinct().ToList();
+                    var hws = node.Select(e => e.Hw).OfType<string>().Distinct().ToList();
+                    var sws = node.SelectMany(e => e.Software).Select(s => s.Sw).Distinct().ToList();
+                    var shown = tokens > 0 ? sws : sws.Take(FreeSoftwareShown);
+                    return new
+                    {
+                        manufacturer_ref = node.Key, label = node.Key, manufacturer = node.First().Manufacturer,
+                        part_numbers = string.Join(",", pns), pn_count = pns.Count,
+                        hw_versions = string.Join(",", hws), hw_count = hws.Count,
+                        sw_versions = string.Join(",", shown), sw_count = sws.Count,
+                    };
+                }),
+                access = Access(tokens, used, resetsIn),
             }));
         }
         return Task.FromResult(NotFound("reference_not_in_database"));

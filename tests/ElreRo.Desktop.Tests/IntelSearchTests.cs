@@ -32,6 +32,9 @@ public class IntelSearchTests
         Assert.Contains(match.Fields, f => f.Label == "Brand" && f.Value == "Audi");
         var software = match.DisplayLists.Single(l => l.Kind == ResultListKind.Software);
         Assert.Equal(new[] { "1037362728", "1037366536" }, software.Items);
+        // Only software and model lists lead to a search; the vehicles are shown, not searched.
+        Assert.True(software.IsSearchable);
+        Assert.False(match.DisplayLists.Single(l => l.Kind == ResultListKind.Vehicles).IsSearchable);
         Assert.True(software.Entries[0].HasPhoto);
         Assert.Equal("HIGH CONFIDENCE", match.ConfidenceText);
         // The free tier: two versions shown, one locked, and the shop on offer.
@@ -59,6 +62,33 @@ public class IntelSearchTests
         Assert.Equal(NotFoundReason.ReferenceNotInDatabase, model.Reason);
         Assert.Equal(IntelSearchTexts.NotFoundMessageFor(NotFoundReason.ReferenceNotInDatabase), model.Message);
         Assert.Empty(model.Matches);
+
+        // A refused query is not counted against the free searches; the answered one above is.
+        await model.SearchForAsync("EDC1*");
+        Assert.Equal(NotFoundReason.WildcardNotSupported, model.Reason);
+        Assert.Single(TestSite.Store.FreeSearches[TestSite.Email]);
+    }
+
+    [Fact]
+    public async Task A_family_lists_its_models_and_a_model_its_ECUs_down_to_a_software_reference()
+    {
+        var model = await SignedInModelAsync(tokens: 1);
+        await model.SearchForAsync("edc 15");
+        var family = Assert.Single(model.Matches);
+        Assert.Equal(MatchLayout.Explorer, family.Layout);
+        var models = family.DisplayLists.Single(l => l.IsSearchable);
+        Assert.Equal(new[] { "EDC15VM+", "EDC15P+" }, models.Items);
+
+        await model.SearchForAsync(models.Entries[0].Value);
+        var node = Assert.Single(model.Matches);
+        Assert.Equal((MatchLayout.Node, "0281010254"), (node.Layout, node.Title));
+        var software = node.DisplayLists.Single(l => l.IsSearchable);
+        Assert.Equal(3, software.Items.Count);
+
+        await model.SearchForAsync(software.Entries[2].Value);
+        Assert.Equal(IntelSearchState.Completed, model.State);
+        Assert.Equal(IntelSearchResultLabels.SoftwareHeadline, model.Matches[0].Headline);
+        Assert.Contains(model.Matches[0].Fields, f => f.Label == "ECU Model" && f.Value == "EDC15VM+");
     }
 
     [Fact]
