@@ -5,9 +5,11 @@ using Xunit;
 namespace ElreRo.Desktop.Tests;
 
 /// <summary>The ECU service pages' form, as ServicePageView builds it.</summary>
-public class ServiceFormTests
+public class ServiceFormTests : IDisposable
 {
     private readonly List<ServiceRequestDraft> _sent = new();
+
+    private readonly List<string> _files = new();
 
     private sealed class RecordingSubmitter(List<ServiceRequestDraft> sent) : IServiceSubmitter
     {
@@ -23,13 +25,20 @@ public class ServiceFormTests
     private ServiceFormModel Form(ServicePageDefinition page)
         => new(page, new PreviewOptionsSource(), new RecordingSubmitter(_sent), new LocalFileProbe());
 
-    private static string TempFile(long length)
+    private string TempFile(long length)
     {
         var path = TestSite.TempFolder("dump.bin");
+        _files.Add(path);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var stream = File.Create(path);
         stream.SetLength(length);
         return path;
+    }
+
+    /// <summary>Each file lives alone in its folder; both go when the test ends.</summary>
+    public void Dispose()
+    {
+        foreach (var path in _files) Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
     }
 
     [Fact]
