@@ -262,6 +262,8 @@ public sealed class PinImmoFormModel : INotifyPropertyChanged
         }
         else
         {
+            // A refused or failed run leaves no earlier result on screen.
+            _run = null;
             _message = reply.Outcome switch
             {
                 PinImmoOutcome.SignInRequired => "Sign in again to analyze.",
@@ -308,6 +310,9 @@ public sealed class PinImmoFormModel : INotifyPropertyChanged
             if (previous.FirstOrDefault(p => ReferenceEquals(p.Rule, slot.Rule) && p.HasFile) is { } kept)
                 slot.Set(kept.FilePath, kept.Length, null);
         }
+        // A result and an access state belong to the choices they were given for.
+        _run = null;
+        _access = PinImmoAccess.None;
         _message = string.Empty;
         RaiseAll();
     }

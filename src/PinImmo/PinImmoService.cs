@@ -12,10 +12,7 @@ public enum PinImmoOutcome
     /// <summary>Nobody is signed in, or the site refused the session.</summary>
     SignInRequired,
 
-    /// <summary>The site refused the analysis for the member's access (tokens, daily limit).</summary>
-    AccessRefused,
-
-    /// <summary>The site refused the request itself (files, selection) and said why.</summary>
+    /// <summary>The site refused the analysis, for the member's access (tokens, daily limit) or the request itself (files, selection), and said why.</summary>
     Rejected,
 
     /// <summary>The site could not be reached or had a problem of its own.</summary>

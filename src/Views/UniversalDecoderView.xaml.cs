@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using ElreRo.Desktop.Services.UniversalDecoderHttp;
@@ -17,7 +18,24 @@ public partial class UniversalDecoderView : UserControl
     {
         InitializeComponent();
         StatusText.Text = "Loading the decoder catalogue…";
-        Loaded += async (_, _) => Show(await ApplicationUniversalDecoder.Catalog.GetCatalogAsync(default));
+        Loaded += (_, _) => Load();
+    }
+
+    /// <summary>
+    /// This is async void, so an exception that escaped would go to the dispatcher. Every failure
+    /// is caught here, and only the exception type name is traced.
+    /// </summary>
+    private async void Load()
+    {
+        try
+        {
+            Show(await ApplicationUniversalDecoder.Catalog.GetCatalogAsync(default));
+        }
+        catch (Exception failure)
+        {
+            Trace.TraceError("Decoder catalog failed unexpectedly: {0}", failure.GetType().Name);
+            Show(new DecoderCatalogReply(DecoderCatalogOutcome.Failed));
+        }
     }
 
     /// <summary>The words for a catalogue that could not be had.</summary>

@@ -9,8 +9,8 @@ namespace ElreRo.Site;
 
 public static class PinImmoRoutes
 {
-    /// <summary>A VIN: 17 characters without I, O and Q.</summary>
-    private static readonly Regex Vin = new("[A-HJ-NPR-Z0-9]{17}", RegexOptions.CultureInvariant);
+    /// <summary>A VIN: 17 characters without I, O and Q, standing on its own (no capital or digit either side).</summary>
+    private static readonly Regex Vin = new("(?<![A-Z0-9])[A-HJ-NPR-Z0-9]{17}(?![A-Z0-9])", RegexOptions.CultureInvariant);
 
     public static Task<IResult> CatalogAsync(HttpContext context, SiteStore site)
     {
@@ -26,12 +26,17 @@ public static class PinImmoRoutes
         var form = await context.Request.ReadFormAsync();
 
         var catalog = site.Load<JsonElement>("pinimmo.json");
+        // As the catalogue offers it: an enabled brand, a profile that lists it and a unit open to it.
+        var brand = form["brand"].ToString();
+        var enabled = catalog.GetProperty("brands").EnumerateArray()
+            .Any(b => b.GetProperty("key").GetString() == brand && b.GetProperty("enabled").GetBoolean());
         var unit = catalog.GetProperty("profiles").EnumerateArray()
-            .Where(p => p.GetProperty("key").GetString() == form["profile"].ToString())
+            .Where(p => p.GetProperty("key").GetString() == form["profile"].ToString() && Lists(p, brand))
             .SelectMany(p => p.GetProperty("units").EnumerateArray())
-            .FirstOrDefault(u => u.GetProperty("key").GetString() == form["unit"].ToString());
+            .FirstOrDefault(u => u.GetProperty("key").GetString() == form["unit"].ToString()
+                && (u.GetProperty("brands").GetArrayLength() == 0 || Lists(u, brand)));
         var operation = form["operation"].ToString();
-        if (unit.ValueKind != JsonValueKind.Object
+        if (!enabled || unit.ValueKind != JsonValueKind.Object
             || !unit.GetProperty("operations").EnumerateArray().Any(o => o.GetProperty("value").GetString() == operation && o.GetProperty("runs").GetBoolean())
             || !unit.GetProperty("policies").TryGetProperty(operation, out var policy))
             return Refused(StatusCodes.Status422UnprocessableEntity, "invalid_selection", "This unit and operation cannot be analyzed.");
@@ -44,13 +49,18 @@ public static class PinImmoRoutes
             var file = form.Files.GetFile(rule.GetProperty("key").GetString()!);
             if (file is null)
             {
-                if (rule.GetProperty("required").GetBoolean()) return Refused(StatusCodes.Status422UnprocessableEntity, "missing_file", label + " is required.");
+                // A rule with "required_for" is required for the operations it lists only.
+                var required = rule.TryGetProperty("required_for", out var scoped)
+                    ? scoped.EnumerateArray().Any(o => o.GetString() == operation)
+                    : rule.GetProperty("required").GetBoolean();
+                if (required) return Refused(StatusCodes.Status422UnprocessableEntity, "missing_file", label + " is required.");
                 continue;
             }
             var extensions = rule.GetProperty("extensions").EnumerateArray().Select(e => e.GetString()!).ToList();
             if (extensions.Count > 0 && !extensions.Contains(Path.GetExtension(file.FileName), StringComparer.OrdinalIgnoreCase))
                 return Refused(StatusCodes.Status422UnprocessableEntity, "bad_file", label + " has the wrong file type.");
-            if (file.Length == 0 || file.Length > rule.GetProperty("max_bytes").GetInt64())
+            // A rule without "max_bytes" has no size limit.
+            if (file.Length == 0 || rule.TryGetProperty("max_bytes", out var max) && file.Length > max.GetInt64())
                 return Refused(StatusCodes.Status422UnprocessableEntity, "bad_file", label + " has the wrong size.");
             files.Add((label, file));
         }
@@ -58,7 +68,7 @@ public static class PinImmoRoutes
         // Access: billing answers unpaid, so a token-consuming operation needs tokens a test gave the user.
         var consumes = policy.GetProperty("consumes_token").GetBoolean();
         var limit = policy.GetProperty("daily_limit").GetInt32();
-        var day = user.Email + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var day = string.Join("|", user.Email, form["profile"], form["unit"], operation, DateTime.UtcNow.ToString("yyyy-MM-dd"));
         var today = site.DailyRuns.GetOrAdd(day, 0);
         if (today >= limit)
             return Refused(StatusCodes.Status429TooManyRequests, "daily_limit", "The daily limit of this operation is reached.", Access(site, user, "daily_limit", limit, today));
@@ -85,6 +95,9 @@ public static class PinImmoRoutes
             access = Access(site, user, "allowed", limit, today),
         });
     }
+
+    private static bool Lists(JsonElement entry, string brand)
+        => entry.GetProperty("brands").EnumerateArray().Any(b => b.GetString() == brand);
 
     private static object Access(SiteStore site, SiteUser user, string state, int limit, int used) => new
     {

@@ -26,7 +26,7 @@ public sealed class SiteStore
     /// <summary>Each free member's searches, by email (IntelSearch's quota).</summary>
     public ConcurrentDictionary<string, List<DateTimeOffset>> FreeSearches { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Analyses run per "email|day" (PIN/IMMO's daily limit).</summary>
+    /// <summary>Analyses run per "email|profile|unit|operation|day" (PIN/IMMO's daily limit of an operation).</summary>
     public ConcurrentDictionary<string, int> DailyRuns { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Reads a data file of the site (camelCase JSON).</summary>

@@ -142,16 +142,42 @@ public class PinImmoTests
         var json = Encoding.UTF8.GetString(target.Saved.ToArray());
         Assert.Contains("\"immo_data\"", json);
         Assert.Contains("WVWZZZ1KZ9W123456", json);
+
+        // A refused run, or another unit, leaves no earlier result or access on screen.
+        TestSite.Store.SetBalance(TestSite.Email, 0);
+        await model.AnalyzeAsync();
+        Assert.False(model.HasResult);
+        model.Fields[2].Selected = "Bosch EDC16C3";
+        Assert.False(model.ShowsAccess);
     }
 
     [Fact]
-    public async Task A_file_without_a_vin_gives_the_empty_immo_text()
+    public async Task The_site_follows_the_catalogue_and_a_file_without_a_vin_gives_the_empty_immo_text()
     {
         await TestSite.SignInAsync();
+        TestSite.Store.DailyRuns.Clear();
+        var eeprom = new byte[2048];
+        // 19 characters in a row are no VIN, though 17 of them would be.
+        Encoding.ASCII.GetBytes("XWVWZZZ1KZ9W1234567").CopyTo(eeprom, 10);
+        var dump = Dump("95160.bin", eeprom);
+        Task<PinImmoAnalyzeReply> Analyze(string brand, string profile, string unit)
+            => ApplicationPinImmo.Service.AnalyzeAsync(new PinImmoRequest(brand, profile, unit, "read_immo", new[] { new PinImmoUpload("eeprom", dump) }), default);
+
+        // The daily limit counts each unit and operation apart: five SID305 runs leave EDC16C3's five free.
+        TestSite.Store.SetBalance(TestSite.Email, 5);
+        for (var i = 0; i < 5; i++) Assert.Equal(PinImmoOutcome.Completed, (await Analyze("renault", "continental", "sid305")).Outcome);
+        // A disabled brand, or a unit the brand is not offered, is refused.
+        Assert.Equal(PinImmoOutcome.Rejected, (await Analyze("psa", "bosch", "edc16c3")).Outcome);
+        Assert.Equal(PinImmoOutcome.Rejected, (await Analyze("renault", "bosch", "edc17c46")).Outcome);
+
+        // FLASH is required only to read the PIN, and takes any size.
         var model = await ChooseAsync(Model(), "Renault / Dacia", "Bosch", "Bosch EDC16C3", "Read IMMO data");
-        model.SetFile(0, Dump("95160.bin", new byte[2048]));
+        model.SetFile(0, dump);
         await model.AnalyzeAsync();
         Assert.False(model.Run!.HasImmo);
         Assert.Equal(PinImmoRun.ImmoEmpty, model.Run.ImmoEmptyText);
+        model.SetFile(1, Dump("flash.bin", new byte[4096]));
+        await model.AnalyzeAsync();
+        Assert.Contains(new PinImmoRow("FLASH size", "4096 bytes"), model.Run!.UnitRows);
     }
 }

@@ -50,6 +50,26 @@ public static class ClientRequest
     public static HttpClient CreateClient(HttpMessageHandler? handler)
         => new(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true) { Timeout = Timeout.InfiniteTimeSpan };
 
+    /// <summary>
+    /// The one mapping of what a call's transport and status already decide, onto a surface's own outcome values:
+    /// signed out or 401 is <paramref name="signInRequired"/>; no reply, or a credential source that failed (a broken
+    /// session store is not a signed-out one), or a 5xx is <paramref name="unavailable"/>; an oversized body or any other
+    /// status is <paramref name="failed"/>; a 200 is <paramref name="completed"/>, meaning "read the body".
+    /// </summary>
+    public static T OutcomeOf<T>(ClientCall call, T completed, T signInRequired, T unavailable, T failed) => call.Fault switch
+    {
+        ClientCallFault.SignedOut => signInRequired,
+        ClientCallFault.Network or ClientCallFault.Timeout or ClientCallFault.CredentialsUnreadable => unavailable,
+        ClientCallFault.TooLarge => failed,
+        _ => call.Status switch
+        {
+            HttpStatusCode.Unauthorized => signInRequired,
+            >= HttpStatusCode.InternalServerError => unavailable,
+            HttpStatusCode.OK => completed,
+            _ => failed,
+        },
+    };
+
     public static async Task<ClientCall> SendAsync(
         HttpClient client,
         IClientCredentialSource credentialSource,

@@ -184,9 +184,8 @@ public sealed class HttpPinImmoService : IPinImmoService, IDisposable
                         ? chips.EnumerateArray().Where(c => c.ValueKind == JsonValueKind.String).Select(c => PinImmoText.Clean(c.GetString())).ToArray()
                         : Array.Empty<string>())
                 : PinImmoAccess.None;
-            if (call.Status is HttpStatusCode.PaymentRequired or HttpStatusCode.TooManyRequests or HttpStatusCode.Forbidden)
-                return new PinImmoAnalyzeReply(PinImmoOutcome.AccessRefused, access, null, ErrorMessage(root));
-            if (call.Status is HttpStatusCode.BadRequest or HttpStatusCode.UnprocessableEntity)
+            if (call.Status is HttpStatusCode.PaymentRequired or HttpStatusCode.TooManyRequests or HttpStatusCode.Forbidden
+                or HttpStatusCode.BadRequest or HttpStatusCode.UnprocessableEntity)
                 return new PinImmoAnalyzeReply(PinImmoOutcome.Rejected, access, null, ErrorMessage(root));
             if (outcome != PinImmoOutcome.Completed || !SiteJson.Data(root, out var data))
                 return new PinImmoAnalyzeReply(PinImmoOutcome.Failed, access);
@@ -209,18 +208,7 @@ public sealed class HttpPinImmoService : IPinImmoService, IDisposable
 /// <summary>The outcome of a PIN/IMMO call as far as its transport and status tell it.</summary>
 internal static class PinImmoReplies
 {
-    /// <summary>The outcome a call's transport and status already decide; Completed means "read the body".</summary>
-    public static PinImmoOutcome OutcomeOf(ClientCall call) => call.Fault switch
-    {
-        ClientCallFault.SignedOut => PinImmoOutcome.SignInRequired,
-        ClientCallFault.Network or ClientCallFault.Timeout or ClientCallFault.CredentialsUnreadable => PinImmoOutcome.Unavailable,
-        ClientCallFault.TooLarge => PinImmoOutcome.Failed,
-        _ => call.Status switch
-        {
-            HttpStatusCode.Unauthorized => PinImmoOutcome.SignInRequired,
-            >= HttpStatusCode.InternalServerError => PinImmoOutcome.Unavailable,
-            HttpStatusCode.OK => PinImmoOutcome.Completed,
-            _ => PinImmoOutcome.Failed,
-        },
-    };
+    /// <summary>The shared mapping of <see cref="ClientRequest.OutcomeOf{T}"/>; Completed means "read the body".</summary>
+    public static PinImmoOutcome OutcomeOf(ClientCall call) => ClientRequest.OutcomeOf(call,
+        PinImmoOutcome.Completed, PinImmoOutcome.SignInRequired, PinImmoOutcome.Unavailable, PinImmoOutcome.Failed);
 }

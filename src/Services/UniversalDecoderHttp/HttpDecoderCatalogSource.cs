@@ -40,15 +40,11 @@ public sealed class HttpDecoderCatalogSource : IDecoderCatalogSource, IDisposabl
         var uri = _settings.Route(RoutePathAndQuery);
         var call = await ClientRequest.SendAsync(_client, _credentials, () => new HttpRequestMessage(HttpMethod.Get, uri),
             _settings.Deadline, ResponseByteLimit, cancellationToken).ConfigureAwait(false);
-        DecoderCatalogReply reply;
-        if (call.Fault == ClientCallFault.SignedOut || call.Status == HttpStatusCode.Unauthorized)
-            reply = new DecoderCatalogReply(DecoderCatalogOutcome.SignInRequired);
-        else if (call.Fault is ClientCallFault.Network or ClientCallFault.Timeout || (int)call.Status >= 500)
-            reply = new DecoderCatalogReply(DecoderCatalogOutcome.Unavailable);
-        else if (call.Fault != ClientCallFault.None || call.Status != HttpStatusCode.OK)
-            reply = new DecoderCatalogReply(DecoderCatalogOutcome.Failed);
-        else
-            reply = new DecoderCatalogReply(DecoderCatalogOutcome.Completed, Read(call.Body));
+        var outcome = ClientRequest.OutcomeOf(call, DecoderCatalogOutcome.Completed, DecoderCatalogOutcome.SignInRequired,
+            DecoderCatalogOutcome.Unavailable, DecoderCatalogOutcome.Failed);
+        var reply = outcome == DecoderCatalogOutcome.Completed
+            ? new DecoderCatalogReply(outcome, Read(call.Body))
+            : new DecoderCatalogReply(outcome);
         if (reply.Outcome == DecoderCatalogOutcome.Completed) _kept = reply;
         return reply;
     }
