@@ -205,7 +205,8 @@ public sealed class TcuImmoCatalog
 
     public IReadOnlyDictionary<string, TcuImmoUnit> Units { get; }
 
-    /// <summary>The profile's units that the units catalogue defines, in the profile's order.</summary>
+    /// <summary>The profile's units that the units catalogue defines, in the profile's order; disabled ones are dropped, as disabled profiles are.</summary>
     public IReadOnlyList<TcuImmoUnit> UnitsOf(TcuImmoProfile profile)
-        => profile.Units.Select(r => Units.TryGetValue(r.Key, out var unit) ? unit : null).OfType<TcuImmoUnit>().ToArray();
+        => profile.Units.Select(r => Units.TryGetValue(r.Key, out var unit) ? unit : null).OfType<TcuImmoUnit>()
+            .Where(u => u.Availability != TcuImmoAvailability.Disabled).ToArray();
 }

@@ -95,6 +95,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
     private string? _operation;
     private IReadOnlyList<TcuImmoFieldInput> _fields = Array.Empty<TcuImmoFieldInput>();
     private TcuImmoAccess? _access;
+    private string? _accessNote;
     private bool _checking;
     private bool _busy;
     private TcuImmoStatusLine _status = TcuImmoStatusLine.Empty;
@@ -151,6 +152,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
             _unit = value;
             _fields = value?.Fields.Select(f => new TcuImmoFieldInput(f)).ToArray() ?? Array.Empty<TcuImmoFieldInput>();
             _operation = null;
+            ShowFields();
             ResetRun();
             RaiseAll();
         }
@@ -171,19 +173,26 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
         {
             if (_operation == value) return;
             _operation = value;
+            ShowFields();
             ResetRun();
             RaiseAll();
             _ = CheckAccessAsync();
         }
     }
 
-    public IReadOnlyList<TcuImmoFieldInput> Fields => _fields;
+    /// <summary>
+    /// The chosen unit's fields that belong to the chosen operation: those the catalogue did not narrow,
+    /// and those it requires for this operation. Only these are shown, checked and sent.
+    /// </summary>
+    public IReadOnlyList<TcuImmoFieldInput> Fields { get; private set; } = Array.Empty<TcuImmoFieldInput>();
 
     // --- access --------------------------------------------------------------------------------
 
     public string AccessBadge => _checking ? TcuImmoTexts.CheckingBadge : _access is null ? TcuImmoTexts.NotCheckedBadge : TcuImmoTexts.AccessBadge(_access);
 
-    public string AccessSummary => _checking ? TcuImmoTexts.CheckingSummary : _access is null ? TcuImmoTexts.NotCheckedSummary : TcuImmoTexts.AccessSummary(_access);
+    public string AccessSummary => _checking ? TcuImmoTexts.CheckingSummary
+        : _access is null ? TcuImmoTexts.NotCheckedSummary
+        : _accessNote ?? TcuImmoTexts.AccessSummary(_access);
 
     public IReadOnlyList<TcuImmoChip> AccessChips => _access?.Checks ?? Array.Empty<TcuImmoChip>();
 
@@ -205,9 +214,14 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
             var reply = await _client.CheckAccessAsync(keys, _closed.Token);
             // A reply for a choice the user has left since is dropped.
             if (keys.Context != Keys()?.Context) return;
-            _access = reply.Access ?? (reply.Outcome == TcuImmoOutcome.Ok ? null : TcuImmoAccess.None);
+            // A refusal without an access block (a coded 422, a site that can't be reached) is shown
+            // as denied, with its code's text.
+            _access = reply.Access ?? (reply.IsAllowed ? null : TcuImmoAccess.None);
+            _accessNote = reply.Access is null && !reply.IsAllowed ? TcuImmoTexts.ErrorText(reply) : null;
             IsAllowed = reply.IsAllowed;
-            _status = reply.Outcome == TcuImmoOutcome.Ok ? TcuImmoStatusLine.Empty : new TcuImmoStatusLine(TcuImmoTexts.ErrorText(reply), TcuImmoTone.Error);
+            // The status line is cleared when the choice changes (ResetRun), so a check after a job
+            // keeps the job's outcome on it.
+            if (reply.Outcome != TcuImmoOutcome.Ok) _status = new TcuImmoStatusLine(TcuImmoTexts.ErrorText(reply), TcuImmoTone.Error);
         }
         catch (OperationCanceledException)
         {
@@ -330,7 +344,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
         var reply = await _client.DownloadAsync(_ticket, TcuJs.String(TcuJs.Get(artifact, "role")), _closed.Token);
         if (reply.Outcome != TcuImmoOutcome.Ok || reply.Bytes is null)
         {
-            SetSaveMessage(reply.Outcome == TcuImmoOutcome.Ok ? TcuImmoTexts.EepromFailed : TcuImmoTexts.ErrorText(reply));
+            SetSaveMessage(reply.Outcome == TcuImmoOutcome.Ok && reply.Code.Length == 0 ? TcuImmoTexts.EepromFailed : TcuImmoTexts.ErrorText(reply));
             return TcuImmoSaveOutcome.Failed;
         }
         var size = TcuJs.Get(artifact, "size") is double s ? s : (double?)null;
@@ -384,7 +398,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
         if (keys is null || _unit is null) return null;
         var parts = new List<TcuImmoFormPart>();
         var valid = true;
-        foreach (var input in _fields.Where(f => !f.IsReadonly))
+        foreach (var input in Fields.Where(f => !f.IsReadonly))
         {
             if (input.IsFile)
             {
@@ -454,6 +468,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
                     _finishedAt = _clock();
                     _decision = null;
                     End(TcuImmoTexts.SuccessTitle(_operation), TcuImmoTexts.SuccessNote(_operation), TcuImmoTone.Ok);
+                    await CheckAccessAsync();
                     return;
                 }
                 if (status.WorkerStatus == "failed")
@@ -461,6 +476,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
                     _retry = status.Retry;
                     _decision = null;
                     Fail(TcuImmoTexts.RequestFailedTitle, TcuImmoTexts.FailureNote(_retry, _retry.Allowed && _retry.Ticket is not null));
+                    await CheckAccessAsync();
                     return;
                 }
                 Begin(TcuImmoTexts.ProcessingUpdate, TcuImmoTexts.MessageFor(status.Code, TcuImmoTexts.StartedFallback));
@@ -471,6 +487,9 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
         {
         }
     }
+
+    private void ShowFields()
+        => Fields = _fields.Where(f => f.Field.RequiredFor is null || f.Field.IsRequiredFor(_operation)).ToArray();
 
     private void ResetRun()
     {
@@ -485,6 +504,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
         if (Keys() is null)
         {
             _access = null;
+            _accessNote = null;
             IsAllowed = false;
         }
     }

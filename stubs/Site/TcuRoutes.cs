@@ -1,7 +1,8 @@
 // The company site's stand-in: the TCU / IMMO routes, answered in the shapes the desktop's TcuImmoCatalogReader and
 // TcuImmoReplyReader read. The catalogue comes from data/tcu_form.json and data/tcu_units.json; access follows the
 // user's token balance (0 unless a test gave tokens); the preflight measures each uploaded file; the job's result is
-// taken from the uploaded files.
+// taken from the uploaded files. A dump's unit is told by its size against each unit's "eeprom_bytes" (a stand-in
+// data field) and by whether a VIN is found in it.
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -25,6 +26,8 @@ public static class TcuRoutes
         public required Dictionary<string, byte[]> Files;
         public required Dictionary<string, string> Fields;
         public required int Attempt;
+        public required string DetectedUnit;
+        public string? JobUid;
         public string State = "ready";
         public string Code = "TCU_PREFLIGHT_READY";
         public bool Dispatched;
@@ -96,11 +99,19 @@ public static class TcuRoutes
 
         var files = new Dictionary<string, byte[]>();
         var fields = new Dictionary<string, string>();
-        foreach (var field in unit.GetProperty("fields").EnumerateArray())
+        var unitFields = unit.GetProperty("fields").EnumerateArray().ToList();
+        foreach (var field in unitFields)
         {
             var key = field.GetProperty("key").GetString()!;
+            var narrowed = field.TryGetProperty("required_for", out var list);
             var required = (field.TryGetProperty("required", out var r) && r.GetBoolean())
-                || (field.TryGetProperty("required_for", out var list) && list.EnumerateArray().Any(o => o.GetString() == operation));
+                || (narrowed && list.EnumerateArray().Any(o => o.GetString() == operation));
+            // A field narrowed to other operations is not part of this workflow.
+            if (narrowed && !required)
+            {
+                if (form.Files.GetFile(key) is not null || form.ContainsKey(key)) return Reply(422, new { status = "blocked", code = "TCU_INVALID_FILE_ROLE" });
+                continue;
+            }
             if (field.GetProperty("type").GetString() == "file")
             {
                 if (form.Files.GetFile(key) is { } file)
@@ -114,22 +125,30 @@ public static class TcuRoutes
             else if (form[key].ToString() is { Length: > 0 } value) fields[key] = value;
             else if (required) return Reply(422, new { status = "blocked", code = "TCU_REQUIRED_FIELD_MISSING" });
         }
+        if (form.Files.Any(f => !unitFields.Any(u => u.GetProperty("key").GetString() == f.Name)))
+            return Reply(422, new { status = "blocked", code = "TCU_INVALID_FILE_ROLE" });
         if (files.Values.Any(f => f.Length == 0)) return Reply(422, new { status = "blocked", code = "TCU_FILE_EMPTY" });
+        // The clone writes the source's VIN into the target, which must hold one.
+        if (operation == "clone_transfer" && files.GetValueOrDefault("target_eeprom") is { Length: < 17 })
+            return Reply(422, new { status = "blocked", code = "TCU_FILE_UNSUPPORTED" });
 
         var preflight = new Preflight
         {
             Id = "PF-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + Hex(6).ToUpperInvariant(),
             Token = Hex(24), Email = user.Email, Unit = form["unit_key"].ToString(), Operation = operation,
             Files = files, Fields = fields, Attempt = attempt,
+            DetectedUnit = files.Values.Select(f => Detect(site, f, form["unit_key"].ToString())).FirstOrDefault(k => k is not null) ?? "",
         };
-        // A dump that is all 00 or all FF is blank: the user may still continue after a warning.
-        if (files.Values.Any(f => f.All(b => b == 0x00) || f.All(b => b == 0xFF)))
+        // A dump that is blank (all 00 or all FF), of no unit's size or of another unit's: the user may still
+        // continue after a warning.
+        var issue = files.Values.Select(f => Detection(site, f, preflight.Unit).Code).FirstOrDefault(c => c is not null);
+        if (issue is not null)
         {
             preflight.State = "review";
-            preflight.Code = "TCU_FILE_INVALID_OR_BLANK";
+            preflight.Code = issue;
         }
         Preflights.GetOrCreateValue(site)[preflight.Id] = preflight;
-        return Reply(200, Decision(preflight, unit, form["profile_key"].ToString()));
+        return Reply(200, Decision(preflight, form["profile_key"].ToString(), site));
     }
 
     public static async Task<IResult> ActionAsync(HttpContext context, SiteStore site)
@@ -142,7 +161,7 @@ public static class TcuRoutes
             case "continue_anyway" when preflight.State == "review":
                 preflight.State = "ready";
                 preflight.Code = "TCU_PREFLIGHT_READY_WITH_OVERRIDE";
-                return Reply(200, Decision(preflight, unit, unit.GetProperty("profile_key").GetString()!));
+                return Reply(200, Decision(preflight, unit.GetProperty("profile_key").GetString()!, site));
             case "cancel" when !preflight.Dispatched:
                 preflight.State = "cancelled";
                 return Reply(200, new { status = "cancelled", code = "TCU_PREFLIGHT_CANCELLED" });
@@ -159,10 +178,11 @@ public static class TcuRoutes
         var cost = (int)Unit(site, preflight.Unit)!.Value.GetProperty("token_policy").GetProperty(preflight.Operation).GetProperty("tokens").GetDouble();
         if (!site.TrySpend(site.FindByEmail(preflight.Email)!, cost)) return Reply(402, new { status = "denied", code = "INSUFFICIENT_TOKENS" });
         preflight.Dispatched = true;
+        preflight.JobUid = Hex(8);
         Run(preflight);
         return Reply(200, new
         {
-            ok = true, status = "dispatched", code = "TCU_JOB_DISPATCHED", job_uid = Hex(8), dispatch_state = "confirmed",
+            ok = true, status = "dispatched", code = "TCU_JOB_DISPATCHED", job_uid = preflight.JobUid, dispatch_state = "confirmed",
             dispatch_key = Hex(8), operation_ref = "TCU-" + preflight.Id[3..],
         });
     }
@@ -179,7 +199,7 @@ public static class TcuRoutes
             preflight = new
             {
                 operation = preflight.Operation, dispatch_state = preflight.Dispatched ? "confirmed" : "none",
-                job_uid = preflight.Dispatched ? preflight.Id : null, worker_status = worker, state = preflight.State,
+                job_uid = preflight.JobUid, worker_status = worker, state = preflight.State,
             },
             worker_result = preflight.Failed ? null : preflight.Result,
             retry = preflight.Failed
@@ -233,9 +253,29 @@ public static class TcuRoutes
         };
     }
 
-    private static object Decision(Preflight preflight, JsonElement unit, string profileKey)
+    /// <summary>The unit whose EEPROM has this dump's size, the chosen one first; null when none has.</summary>
+    private static string? Detect(SiteStore site, byte[] dump, string chosen)
     {
-        var family = unit.TryGetProperty("identity_config", out var identity) ? identity.GetProperty("family").GetString() : unit.GetProperty("target").GetString();
+        var sized = site.Load<JsonElement>("tcu_units.json").GetProperty("units").EnumerateObject()
+            .Where(u => u.Value.TryGetProperty("eeprom_bytes", out var size) && size.GetInt32() == dump.Length).Select(u => u.Name).ToList();
+        return sized.Contains(chosen) ? chosen : sized.FirstOrDefault();
+    }
+
+    /// <summary>What the dump shows: its state and confidence, the unit it looks like, and the code of what needs review.</summary>
+    private static (string State, double Confidence, string? Unit, string? Code) Detection(SiteStore site, byte[] dump, string chosen)
+    {
+        if (dump.All(b => b == 0x00) || dump.All(b => b == 0xFF)) return ("BLANK", 0.1, null, "TCU_FILE_INVALID_OR_BLANK");
+        var detected = Detect(site, dump, chosen);
+        if (detected is null) return ("UNSUPPORTED", 0, null, "TCU_FILE_UNSUPPORTED");
+        if (detected != chosen) return ("MISMATCH", 0.8, detected, "TCU_FILE_UNIT_MISMATCH");
+        // The right size with a VIN in it is the unit; without one, only its size says so.
+        return Vin.IsMatch(Encoding.ASCII.GetString(dump)) ? ("IDENTIFIED", 0.95, detected, null) : ("PROBABLE", 0.6, detected, null);
+    }
+
+    private static object Decision(Preflight preflight, string profileKey, SiteStore site)
+    {
+        string? FamilyOf(string? key) => key is null || Unit(site, key) is not { } detected ? null
+            : detected.TryGetProperty("identity_config", out var identity) ? identity.GetProperty("family").GetString() : detected.GetProperty("target").GetString();
         var ready = preflight.State == "ready";
         return new
         {
@@ -246,12 +286,16 @@ public static class TcuRoutes
             decision = new
             {
                 state = preflight.State,
-                detected_unit_key = preflight.Unit,
-                files = preflight.Files.ToDictionary(f => f.Key, f => (object)new
+                detected_unit_key = preflight.DetectedUnit,
+                files = preflight.Files.ToDictionary(f => f.Key, f =>
                 {
-                    file = new { size = f.Value.Length, sha256 = Convert.ToHexString(SHA256.HashData(f.Value)).ToLowerInvariant() },
-                    detection = new { state = ready ? "IDENTIFIED" : "BLANK", top = new { family, confidence = ready ? 0.95 : 0.1 } },
-                    role_validation = new { state = ready ? "PASS" : "WARN" },
+                    var (state, confidence, detected, code) = Detection(site, f.Value, preflight.Unit);
+                    return (object)new
+                    {
+                        file = new { size = f.Value.Length, sha256 = Convert.ToHexString(SHA256.HashData(f.Value)).ToLowerInvariant() },
+                        detection = new { state, top = new { family = FamilyOf(detected), confidence } },
+                        role_validation = new { state = code is null ? "PASS" : "WARN" },
+                    };
                 }),
                 allowed_actions = ready ? new[] { "continue", "cancel" } : new[] { "continue_anyway", "cancel" },
             },

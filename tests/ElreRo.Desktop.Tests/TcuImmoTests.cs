@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using ElreRo.Desktop.IntelSearch;
 using ElreRo.Desktop.Services.IntelSearchWiring;
@@ -36,9 +37,19 @@ public class TcuImmoTests
         }
     }
 
-    private static string Dump(string vin)
+    /// <summary>Answers the access check with a coded 422 and no access block; every other call reaches the site.</summary>
+    private sealed class RefusingAccess() : DelegatingHandler(new HttpClientHandler())
     {
-        var bytes = new byte[256];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => request.RequestUri!.Query.EndsWith("tcu_immo/access", StringComparison.Ordinal)
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.UnprocessableEntity) { Content = new StringContent("""{"status":"denied","code":"TCU_UNIT_NOT_FOUND"}""") })
+                : base.SendAsync(request, cancellationToken);
+    }
+
+    /// <summary>A dump of DQ200's EEPROM size (4 KB); DQ250's is 8 KB.</summary>
+    private static string Dump(string vin, int size = 4096)
+    {
+        var bytes = new byte[size];
         for (var i = 0; i < bytes.Length; i++) bytes[i] = (byte)(i * 7 + 3);
         if (vin.Length > 0) Encoding.ASCII.GetBytes(vin).CopyTo(bytes, 64);
         var path = TestSite.TempFolder("eeprom.bin");
@@ -50,11 +61,12 @@ public class TcuImmoTests
     private static void Attach(TcuImmoPageModel model, string key, string path)
         => model.Fields.Single(f => f.Field.Key == key).SetFile(path, new FileInfo(path).Length);
 
-    private static async Task<TcuImmoPageModel> ChooseAsync(int tokens, string operation)
+    private static async Task<TcuImmoPageModel> ChooseAsync(int tokens, string operation, HttpMessageHandler? handler = null)
     {
         await TestSite.SignInAsync();
         TestSite.Store.SetBalance(TestSite.Email, tokens);
-        var model = new TcuImmoPageModel(HttpTcuImmoClient.ForApplication, new NoDelay(), () => new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.Zero));
+        var client = handler is null ? HttpTcuImmoClient.ForApplication : new HttpTcuImmoClient(TestSite.Root, SessionCredentialSource.ForApplication(), handler);
+        var model = new TcuImmoPageModel(client, new NoDelay(), () => new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.Zero));
         await model.LoadAsync();
         model.SelectedProfile = model.Profiles[0];
         model.SelectedUnit = model.Units[0];
@@ -101,21 +113,35 @@ public class TcuImmoTests
         Assert.Equal("TOKEN", model.AccessBadge);
         Assert.Equal("Access requirements are satisfied. Token requirement: 1 (not reserved).", model.AccessSummary);
         Assert.True(model.CanAnalyze);
+
+        // A coded refusal without an access block is shown as denied, with its code's text.
+        var refused = await ChooseAsync(3, "get_immo_data", new RefusingAccess());
+        Assert.Equal((TcuImmoTexts.DeniedBadge, "TCU request rejected by trusted configuration."), (refused.AccessBadge, refused.AccessSummary));
+        Assert.False(refused.CanAnalyze);
     }
 
     [Fact]
     public async Task Get_immo_data_runs_from_preflight_to_a_result_saved_as_json()
     {
         var model = await ChooseAsync(3, "get_immo_data");
+        // Only this operation's fields: no SOURCE / TARGET files and no New VIN.
+        Assert.Equal(new[] { "eeprom", "notify_email" }, model.Fields.Select(f => f.Field.Key));
         await model.AnalyzeAsync();
         Assert.Equal(TcuImmoTexts.SelectFileText, model.Fields[0].Error);
+
+        // A DQ250 dump sent as DQ200 is told apart by its size.
+        Attach(model, "eeprom", Dump(Vin, 8192));
+        await model.AnalyzeAsync();
+        Assert.Equal(TcuImmoTexts.ValidationAttention, model.StepTitle);
+        Assert.Contains(new TcuImmoRow("Detected unit", "dq250_mqb", false), model.DecisionRows);
+        Assert.Equal("MISMATCH", Assert.Single(model.FileCards).State);
 
         Attach(model, "eeprom", Dump(Vin));
         await model.AnalyzeAsync();
         Assert.Equal(TcuImmoTexts.FilesValidated, model.StepTitle);
         var card = Assert.Single(model.FileCards);
         Assert.Equal(("EEPROM", "IDENTIFIED"), (card.Title, card.State));
-        Assert.Contains(new TcuImmoRow("Size", "256 B", false), card.Rows);
+        Assert.Contains(new TcuImmoRow("Size", "4.00 KB", false), card.Rows);
         Assert.Contains(new TcuImmoRow("Confidence", "95%", false), card.Rows);
         Assert.Equal(new[] { TcuImmoTexts.ContinueLabel, TcuImmoTexts.CancelLabel }, model.DecisionActions.Select(a => a.Label));
 
@@ -126,11 +152,21 @@ public class TcuImmoTests
         Assert.False(model.CanDownloadEeprom);
         Assert.StartsWith("TCU-", model.OperationRef);
         Assert.Equal(2, TestSite.Store.Balance(TestSite.Store.FindByEmail(TestSite.Email)!));
+        // The finished job checks access again: the chips show the balance after it.
+        Assert.Contains(new TcuImmoChip("tokens: PASS (2/1)", TcuImmoChipTone.Pass), model.AccessChips);
 
         var target = new KeepingTarget();
         Assert.Equal(TcuImmoSaveOutcome.Saved, model.SaveJson(target));
         Assert.Equal("tcu-immo-dq200_mqb-get_immo_data-20261214-100000.json", target.Json!.FileName);
         Assert.Contains("\"vin\": \"" + Vin + "\"", target.Json.Json);
+
+        // The site refuses a file whose role belongs to another operation.
+        var keys = TcuImmoKeys.TryCreate("tcu_immo_services", "vag_dsg", "dq200_mqb", "get_immo_data")!;
+        var dump = Dump(Vin);
+        var parts = new[] { "eeprom", "source_eeprom" }.Select(role => TcuImmoFormPart.Of(TcuImmoUpload.TryCreate(role, dump, 4096)!)).ToArray();
+        var refused = await HttpTcuImmoClient.ForApplication.PreflightAsync(
+            new TcuImmoStartRequest(keys, "tcu_immo_services", "DQ200", "95320 EEPROM", "tcu_immo", parts), default);
+        Assert.Equal("TCU_INVALID_FILE_ROLE", refused.Code);
     }
 
     [Fact]
@@ -153,7 +189,7 @@ public class TcuImmoTests
         Assert.Equal(TcuImmoSaveOutcome.Saved, await model.SaveEepromAsync(target));
         Assert.Equal(TcuImmoTexts.EepromDone, model.SaveMessage);
         Assert.Equal("WAUZZZ8P7AA000001", Encoding.ASCII.GetString(target.Eeprom!.Value.Bytes, 64, 17));
-        Assert.Equal(256, target.Eeprom.Value.Bytes.Length);
+        Assert.Equal(4096, target.Eeprom.Value.Bytes.Length);
     }
 
     [Fact]
