@@ -27,6 +27,7 @@ public static class TcuRoutes
         public required Dictionary<string, string> Fields;
         public required int Attempt;
         public required string DetectedUnit;
+        public required Dictionary<string, (string State, double Confidence, string? Family, string? Code)> Detections;
         public string? JobUid;
         public string State = "ready";
         public string Code = "TCU_PREFLIGHT_READY";
@@ -132,23 +133,25 @@ public static class TcuRoutes
         if (operation == "clone_transfer" && files.GetValueOrDefault("target_eeprom") is { Length: < 17 })
             return Reply(422, new { status = "blocked", code = "TCU_FILE_UNSUPPORTED" });
 
+        var units = site.Load<JsonElement>("tcu_units.json").GetProperty("units");
         var preflight = new Preflight
         {
             Id = "PF-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + Hex(6).ToUpperInvariant(),
             Token = Hex(24), Email = user.Email, Unit = form["unit_key"].ToString(), Operation = operation,
             Files = files, Fields = fields, Attempt = attempt,
-            DetectedUnit = files.Values.Select(f => Detect(site, f, form["unit_key"].ToString())).FirstOrDefault(k => k is not null) ?? "",
+            DetectedUnit = files.Values.Select(f => Detect(units, f, form["unit_key"].ToString())).FirstOrDefault(k => k is not null) ?? "",
+            Detections = files.ToDictionary(f => f.Key, f => Detection(units, f.Value, form["unit_key"].ToString())),
         };
         // A dump that is blank (all 00 or all FF), of no unit's size or of another unit's: the user may still
         // continue after a warning.
-        var issue = files.Values.Select(f => Detection(site, f, preflight.Unit).Code).FirstOrDefault(c => c is not null);
+        var issue = preflight.Detections.Values.Select(d => d.Code).FirstOrDefault(c => c is not null);
         if (issue is not null)
         {
             preflight.State = "review";
             preflight.Code = issue;
         }
         Preflights.GetOrCreateValue(site)[preflight.Id] = preflight;
-        return Reply(200, Decision(preflight, form["profile_key"].ToString(), site));
+        return Reply(200, Decision(preflight, form["profile_key"].ToString()));
     }
 
     public static async Task<IResult> ActionAsync(HttpContext context, SiteStore site)
@@ -161,7 +164,7 @@ public static class TcuRoutes
             case "continue_anyway" when preflight.State == "review":
                 preflight.State = "ready";
                 preflight.Code = "TCU_PREFLIGHT_READY_WITH_OVERRIDE";
-                return Reply(200, Decision(preflight, unit.GetProperty("profile_key").GetString()!, site));
+                return Reply(200, Decision(preflight, unit.GetProperty("profile_key").GetString()!));
             case "cancel" when !preflight.Dispatched:
                 preflight.State = "cancelled";
                 return Reply(200, new { status = "cancelled", code = "TCU_PREFLIGHT_CANCELLED" });
@@ -254,28 +257,28 @@ public static class TcuRoutes
     }
 
     /// <summary>The unit whose EEPROM has this dump's size, the chosen one first; null when none has.</summary>
-    private static string? Detect(SiteStore site, byte[] dump, string chosen)
+    private static string? Detect(JsonElement units, byte[] dump, string chosen)
     {
-        var sized = site.Load<JsonElement>("tcu_units.json").GetProperty("units").EnumerateObject()
+        var sized = units.EnumerateObject()
             .Where(u => u.Value.TryGetProperty("eeprom_bytes", out var size) && size.GetInt32() == dump.Length).Select(u => u.Name).ToList();
         return sized.Contains(chosen) ? chosen : sized.FirstOrDefault();
     }
 
-    /// <summary>What the dump shows: its state and confidence, the unit it looks like, and the code of what needs review.</summary>
-    private static (string State, double Confidence, string? Unit, string? Code) Detection(SiteStore site, byte[] dump, string chosen)
+    /// <summary>What the dump shows: its state and confidence, the family of the unit it looks like, and the code of what needs review.</summary>
+    private static (string State, double Confidence, string? Family, string? Code) Detection(JsonElement units, byte[] dump, string chosen)
     {
         if (dump.All(b => b == 0x00) || dump.All(b => b == 0xFF)) return ("BLANK", 0.1, null, "TCU_FILE_INVALID_OR_BLANK");
-        var detected = Detect(site, dump, chosen);
+        var detected = Detect(units, dump, chosen);
         if (detected is null) return ("UNSUPPORTED", 0, null, "TCU_FILE_UNSUPPORTED");
-        if (detected != chosen) return ("MISMATCH", 0.8, detected, "TCU_FILE_UNIT_MISMATCH");
+        var unit = units.GetProperty(detected);
+        var family = unit.TryGetProperty("identity_config", out var identity) ? identity.GetProperty("family").GetString() : unit.GetProperty("target").GetString();
+        if (detected != chosen) return ("MISMATCH", 0.8, family, "TCU_FILE_UNIT_MISMATCH");
         // The right size with a VIN in it is the unit; without one, only its size says so.
-        return Vin.IsMatch(Encoding.ASCII.GetString(dump)) ? ("IDENTIFIED", 0.95, detected, null) : ("PROBABLE", 0.6, detected, null);
+        return Vin.IsMatch(Encoding.ASCII.GetString(dump)) ? ("IDENTIFIED", 0.95, family, null) : ("PROBABLE", 0.6, family, null);
     }
 
-    private static object Decision(Preflight preflight, string profileKey, SiteStore site)
+    private static object Decision(Preflight preflight, string profileKey)
     {
-        string? FamilyOf(string? key) => key is null || Unit(site, key) is not { } detected ? null
-            : detected.TryGetProperty("identity_config", out var identity) ? identity.GetProperty("family").GetString() : detected.GetProperty("target").GetString();
         var ready = preflight.State == "ready";
         return new
         {
@@ -289,11 +292,11 @@ public static class TcuRoutes
                 detected_unit_key = preflight.DetectedUnit,
                 files = preflight.Files.ToDictionary(f => f.Key, f =>
                 {
-                    var (state, confidence, detected, code) = Detection(site, f.Value, preflight.Unit);
+                    var (state, confidence, family, code) = preflight.Detections[f.Key];
                     return (object)new
                     {
                         file = new { size = f.Value.Length, sha256 = Convert.ToHexString(SHA256.HashData(f.Value)).ToLowerInvariant() },
-                        detection = new { state, top = new { family = FamilyOf(detected), confidence } },
+                        detection = new { state, top = new { family, confidence } },
                         role_validation = new { state = code is null ? "PASS" : "WARN" },
                     };
                 }),
