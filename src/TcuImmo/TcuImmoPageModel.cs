@@ -238,7 +238,7 @@ public sealed class TcuImmoPageModel : INotifyPropertyChanged
 
     public bool IsBusy => _busy;
 
-    public bool CanAnalyze => !_busy && IsAllowed && _unit is not null && _operation is not null && _result is null;
+    public bool CanAnalyze => !_busy && IsAllowed && _unit is not null && _operation is not null;
 
     /// <summary>The current step: its title, then its note and tone.</summary>
     public string StepTitle => _title;

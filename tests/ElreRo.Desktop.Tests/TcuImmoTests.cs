@@ -160,6 +160,14 @@ public class TcuImmoTests
         Assert.Equal("tcu-immo-dq200_mqb-get_immo_data-20261214-100000.json", target.Json!.FileName);
         Assert.Contains("\"vin\": \"" + Vin + "\"", target.Json.Json);
 
+        // Another dump, same choice: a second analysis runs and shows its own result.
+        Assert.True(model.CanAnalyze);
+        Attach(model, "eeprom", Dump("WVWZZZ1KZ9W654321"));
+        await model.AnalyzeAsync();
+        Assert.False(model.HasResult);
+        await model.RunActionAsync("continue");
+        Assert.Equal(new TcuImmoRow("VIN", "WVWZZZ1KZ9W654321", true), Assert.Single(model.ResultImmoRows));
+
         // The site refuses a file whose role belongs to another operation.
         var keys = TcuImmoKeys.TryCreate("tcu_immo_services", "vag_dsg", "dq200_mqb", "get_immo_data")!;
         var dump = Dump(Vin);
