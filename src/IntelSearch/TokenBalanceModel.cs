@@ -123,7 +123,7 @@ public sealed class TokenBalanceModel : System.ComponentModel.INotifyPropertyCha
             _access = reply.Access;
             _status = reply.Outcome switch
             {
-                BalanceOutcome.Ok => reply.Access.Tier == AccessTier.Free && !reply.Access.Tokens.HasValue
+                BalanceOutcome.Ok => reply.Access.Tier == AccessTier.Full && !reply.Access.Tokens.HasValue
                     ? Unreadable
                     : string.Empty,
                 BalanceOutcome.SignInRequired => SignIn,

@@ -64,7 +64,11 @@ namespace ElreRo.Desktop.Views
             if (updater is null) return;
             // StatusChanged may fire off the UI thread, so the refresh is marshalled through the
             // Dispatcher before touching UpdateText.
-            updater.StatusChanged += (_, _) => Dispatcher.BeginInvoke(RefreshUpdate);
+            EventHandler onStatus = (_, _) => Dispatcher.BeginInvoke(RefreshUpdate);
+            updater.StatusChanged += onStatus;
+            // The updater outlives this shell, so the handler is dropped once the shell leaves the
+            // window after sign-out.
+            Unloaded += (_, _) => updater.StatusChanged -= onStatus;
             RefreshUpdate();
 
             void RefreshUpdate()
