@@ -101,7 +101,7 @@ public sealed class SystemRemoteSessionProbe : IRemoteSessionProbe
                 // reads as -1, which no USHORT (0..65535) can produce.
                 return buffer == nint.Zero || returned < sizeof(ushort)
                     ? -1
-                    : (int)(ushort)Marshal.ReadInt16(buffer);
+                    : (ushort)Marshal.ReadInt16(buffer);
             }
             finally
             {

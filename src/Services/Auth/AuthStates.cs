@@ -1,8 +1,7 @@
 namespace ElreRo.Desktop.Services.Auth;
 
 /// <summary>
-/// What the process verified about its own local copy of a token after a logout
-/// (spec §8.4), as <see cref="RiskAggregator"/> reads it.
+/// What the process verified about its own local copy of a token after a logout, as <see cref="RiskAggregator"/> reads it.
 /// </summary>
 public enum LocalTokenState
 {
@@ -22,7 +21,7 @@ public enum LocalTokenState
     Indeterminate,
 }
 
-/// <summary>The kind of knowledge the server gave about a token (spec §8.5).</summary>
+/// <summary>The kind of knowledge the server gave about a token.</summary>
 public enum ServerStateKind
 {
     Confirmed,

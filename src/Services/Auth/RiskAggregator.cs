@@ -2,19 +2,18 @@ namespace ElreRo.Desktop.Services.Auth;
 
 /// <summary>
 /// A set of independent boolean flags; several may be true at once and each is
-/// evaluated independently (spec §8.8 - there is no "at most one" rule).
+/// evaluated independently (there is no "at most one" rule).
 /// </summary>
-/// <param name="LocalDataRemains">Local logout data remains (§8.8.1).</param>
-/// <param name="ServerSessionMayRemainValid">A server session may still be valid (§8.8.2).</param>
-/// <param name="ResidualSessionRisk">An unconfirmed server session combined with unprotected local data (§8.8.3).</param>
+/// <param name="LocalDataRemains">Local logout data remains.</param>
+/// <param name="ServerSessionMayRemainValid">A server session may still be valid.</param>
+/// <param name="ResidualSessionRisk">An unconfirmed server session combined with unprotected local data.</param>
 public readonly record struct TokenFlags(
     bool LocalDataRemains,
     bool ServerSessionMayRemainValid,
     bool ResidualSessionRisk);
 
 /// <summary>
-/// Per-token flags plus an aggregate, mirroring the closed set of logout risks
-/// (spec §8.8).
+/// Per-token flags plus an aggregate, mirroring the closed set of logout risks.
 /// </summary>
 /// <param name="PerToken">Flags per token, boundary then desktop order.</param>
 /// <param name="Overall">Logical OR across all tokens.</param>
@@ -23,8 +22,7 @@ public sealed record RiskReport(
     TokenFlags Overall);
 
 /// <summary>
-/// Per-token outcomes paired with their risk report - the aggregate answer
-/// (spec §8.8.4).
+/// Per-token outcomes paired with their risk report - the aggregate answer.
 /// </summary>
 /// <param name="Tokens">Per-token outcomes.</param>
 /// <param name="Risk">Per-token and overall risk flags.</param>
@@ -33,15 +31,15 @@ public sealed record CompensationReport(
     RiskReport Risk);
 
 /// <summary>
-/// Pure risk aggregation over measured per-token outcomes (spec §8.8). All
-/// inputs are the two independent facts (§8.3.3); nothing here re-derives a
+/// Pure risk aggregation over measured per-token outcomes. All
+/// inputs are the two independent facts; nothing here re-derives a
 /// verification result.
 /// </summary>
 public static class RiskAggregator
 {
     /// <summary>Evaluates the three independent risk flags for one token.</summary>
     /// <param name="token">Measured per-token outcome.</param>
-    /// <returns>The token's flags (§8.8.1-§8.8.3).</returns>
+    /// <returns>The token's flags.</returns>
     public static TokenFlags Evaluate(TokenOutcome token)
     {
         // ProtectedByMarker counts as remaining local data but not as unprotected. So a
@@ -49,20 +47,20 @@ public static class RiskAggregator
         LocalTokenState local = token.Local;
         ServerState server = token.Server;
 
-        // Spec sec.8.8.1: local logout data remains (marker or the data itself).
+        // Local logout data remains (marker or the data itself).
         bool localDataRemains =
             local == LocalTokenState.ProtectedByMarker
             || local == LocalTokenState.Unprotected
             || local == LocalTokenState.NotPerformed
             || local == LocalTokenState.Indeterminate;
 
-        // Spec sec.8.8.2: a possibly-valid server session.
+        // A possibly-valid server session.
         bool serverSessionMayRemainValid =
             server.Kind == ServerStateKind.Unconfirmed
             || (server.Kind == ServerStateKind.NotAttempted
                 && server.NotAttempted == NotAttemptedReason.TokenUnknown);
 
-        // Spec sec.8.8.3: an unconfirmed session combined with unprotected local data.
+        // An unconfirmed session combined with unprotected local data.
         bool localStateUnprotected =
             local == LocalTokenState.Unprotected
             || local == LocalTokenState.NotPerformed

@@ -1,8 +1,7 @@
 namespace ElreRo.Desktop.Services.Auth;
 
 /// <summary>
-/// The server's knowledge about a token after a logout attempt
-/// (spec §3.4 / §8.5). <see cref="Confirmed"/> means the server accepted the
+/// The server's knowledge about a token after a logout attempt. <see cref="Confirmed"/> means the server accepted the
 /// revocation; <see cref="Unconfirmed"/> means a request was attempted but no
 /// affirmative answer was received; <see cref="NotAttempted"/> means no request
 /// was made because of the stated precondition.

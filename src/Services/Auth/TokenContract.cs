@@ -1,14 +1,14 @@
 namespace ElreRo.Desktop.Services.Auth;
 
 /// <summary>
-/// The closed local token contract (spec §8.2): character set and length only.
+/// The closed local token contract: character set and length only.
 /// </summary>
 public static class TokenContract
 {
-    /// <summary>Minimum accepted length in characters (spec §8.2).</summary>
+    /// <summary>Minimum accepted length in characters.</summary>
     public const int MinLength = 20;
 
-    /// <summary>Maximum accepted length in characters (spec §8.2).</summary>
+    /// <summary>Maximum accepted length in characters.</summary>
     public const int MaxLength = 128;
 
     /// <summary>

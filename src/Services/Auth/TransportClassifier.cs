@@ -1,7 +1,7 @@
 namespace ElreRo.Desktop.Services.Auth;
 
 /// <summary>
-/// The closed transport classification (spec §8.1). Any other classification is
+/// The closed transport classification. Any other classification is
 /// an internal defect; the caller fails closed to <see cref="TransportFailure.Network"/>.
 /// </summary>
 public enum TransportFailure
@@ -37,7 +37,7 @@ public enum TransportFailure
 public static class TransportClassifier
 {
     /// <summary>
-    /// Classifies a transport attempt (spec §8.1).
+    /// Classifies a transport attempt.
     /// </summary>
     /// <param name="exception">Transport exception, if any.</param>
     /// <param name="deadlineExpired">Whether the attempt deadline expired.</param>
