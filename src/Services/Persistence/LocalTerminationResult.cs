@@ -3,7 +3,7 @@ namespace ElreRo.Desktop.Services.Persistence
 {
     /// <summary>
 
-    /// What terminating LOCAL step 1 achieved.  It records how the step finished, what the delete reported,
+    /// What a local logout achieved.  It records how the logout finished, what the delete reported,
     /// and how many marker channels were written out of how many.
 
     ///
