@@ -29,9 +29,9 @@ namespace ElreRo.Desktop
             Host.Content = new TextBlock
             {
                 Text = "Checking your session…",
-                Foreground = (System.Windows.Media.Brush)FindResource("MutedBrush"),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                Foreground = (Brush)FindResource("MutedBrush"),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
             };
             // The start-up sequence waits for Loaded so the window and its remote-session lock are
             // in place before any check or network call runs.
@@ -85,9 +85,9 @@ namespace ElreRo.Desktop
             Host.Content = new TextBlock
             {
                 Text = "Checking your session…",
-                Foreground = (System.Windows.Media.Brush)FindResource("MutedBrush"),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                Foreground = (Brush)FindResource("MutedBrush"),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
             };
 
             // Fire-and-forget: the update check must not hold up the session check. Current is

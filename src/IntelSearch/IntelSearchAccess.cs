@@ -53,5 +53,5 @@ public sealed class IntelSearchAccess
     public bool HasFreeQuota => FreeLimit.HasValue && FreeLeft.HasValue && FreeResetsIn.HasValue;
 
     /// <summary>The token packs, with the suggested offer when there is one.</summary>
-    public string BuyUrl => string.IsNullOrEmpty(OfferCode) ? ShopUrl : ShopUrl + "?offer=" + System.Uri.EscapeDataString(OfferCode);
+    public string BuyUrl => string.IsNullOrEmpty(OfferCode) ? ShopUrl : ShopUrl + "?offer=" + Uri.EscapeDataString(OfferCode);
 }

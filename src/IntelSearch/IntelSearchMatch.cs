@@ -37,7 +37,7 @@ public sealed class IntelSearchMatch
         Confidence = Enum.IsDefined(typeof(MatchConfidence), confidence) ? confidence : MatchConfidence.None;
         // An undefined layout falls back to the default layout, which is the one that allows a
         // header entry.
-        Layout = Enum.IsDefined(typeof(MatchLayout), layout) ? layout : default(MatchLayout);
+        Layout = Enum.IsDefined(typeof(MatchLayout), layout) ? layout : MatchLayout.Detail;
         Headline = headline ?? string.Empty;
         Subline = subline ?? string.Empty;
         OpenQuery = openQuery ?? string.Empty;
@@ -85,7 +85,7 @@ public sealed class IntelSearchMatch
         {
             // Only the default layout heads the card with a single version; Node and other layouts
             // never do.
-            if (Layout != default(MatchLayout))
+            if (Layout != MatchLayout.Detail)
             {
                 return null;
             }

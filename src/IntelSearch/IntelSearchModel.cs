@@ -88,7 +88,7 @@ public sealed class IntelSearchModel : System.ComponentModel.INotifyPropertyChan
         set
         {
             var v = value ?? "";
-            if (string.Equals(_query, v, System.StringComparison.Ordinal)) return;
+            if (string.Equals(_query, v, StringComparison.Ordinal)) return;
             _query = v;
             Raise();
             Raise(nameof(QueryProblem)); Raise(nameof(QueryHint)); Raise(nameof(CanSearch));
@@ -244,7 +244,7 @@ public sealed class IntelSearchModel : System.ComponentModel.INotifyPropertyChan
         // completed reply, and only a different one. A failure and a repeat
         // are not answers worth going back to.
         if (_state == IntelSearchState.Completed && _matches.Count > 0
-            && !string.Equals(_query, _shownQuery, System.StringComparison.Ordinal))
+            && !string.Equals(_query, _shownQuery, StringComparison.Ordinal))
         {
             _history.Add(new Snapshot(_shownQuery, _matches, _totalMatches, _sample, _resultTitle, _access));
             if (_history.Count > MaxHistory) _history.RemoveAt(0);

@@ -17,7 +17,7 @@ public sealed class IntelSearchResult
     {
         // Null matches are dropped and the remaining order is kept, so Matches[0] is always the
         // first match given that is not null.
-        Matches = (matches ?? System.Linq.Enumerable.Empty<IntelSearchMatch>()).Where(m => m != null).ToArray();
+        Matches = (matches ?? Enumerable.Empty<IntelSearchMatch>()).Where(m => m != null).ToArray();
         IsSample = isSample;
         Title = title ?? string.Empty;
         // A missing access block becomes None rather than null, so the UI can read Access without

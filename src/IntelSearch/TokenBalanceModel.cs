@@ -56,7 +56,7 @@ public sealed class TokenBalanceModel : System.ComponentModel.INotifyPropertyCha
 
     /// <summary>Token balance for display, or <see cref="Dash"/>.</summary>
     public string BalanceText =>
-        _access.Tier != default(AccessTier) && _access.Tokens.HasValue
+        _access.Tier != AccessTier.None && _access.Tokens.HasValue
             ? _access.Tokens.Value.ToString(CultureInfo.InvariantCulture)
             : Dash;
 
@@ -149,7 +149,7 @@ public sealed class TokenBalanceModel : System.ComponentModel.INotifyPropertyCha
     {
         // With no access tier known, a fixed shop page is opened; otherwise the BuyUrl the server
         // gave for this account is used.
-        var url = _access.Tier == default(AccessTier) ? IntelSearchAccess.ShopUrl : _access.BuyUrl;
+        var url = _access.Tier == AccessTier.None ? IntelSearchAccess.ShopUrl : _access.BuyUrl;
         return AppLinks.OpenSiteLink(url);
     }
 

@@ -49,7 +49,7 @@ public sealed record PinImmoRow(string Label, string Value);
 /// <summary>The member's access as the site stated it for one analysis.</summary>
 public sealed record PinImmoAccess(string State, string Summary, IReadOnlyList<string> Chips)
 {
-    public static PinImmoAccess None { get; } = new(string.Empty, string.Empty, System.Array.Empty<string>());
+    public static PinImmoAccess None { get; } = new(string.Empty, string.Empty, Array.Empty<string>());
 }
 
 /// <summary>What the site computed from the files.</summary>

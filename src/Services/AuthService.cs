@@ -60,7 +60,7 @@ public static class AuthService
     {
         try
         {
-            var payload = System.Text.Json.JsonSerializer.Serialize(new
+            var payload = JsonSerializer.Serialize(new
             {
                 email,
                 password,

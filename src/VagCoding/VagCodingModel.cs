@@ -26,8 +26,8 @@ namespace ElreRo.Desktop.VagCoding
 
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
-        public System.Collections.Generic.IReadOnlyList<VagModule> Modules => VagCodingData.Modules;
-        public System.Collections.Generic.IReadOnlyList<VagChoice> Profiles => VagCodingData.Profiles;
+        public IReadOnlyList<VagModule> Modules => VagCodingData.Modules;
+        public IReadOnlyList<VagChoice> Profiles => VagCodingData.Profiles;
 
         public VagModule SelectedModule
         {
@@ -75,18 +75,18 @@ namespace ElreRo.Desktop.VagCoding
         /// </summary>
         public VagModuleProfile Profile => VagCodingData.Profile(_module.Code);
 
-        public System.Collections.Generic.IReadOnlyList<VagTag> ModuleTags
+        public IReadOnlyList<VagTag> ModuleTags
         {
             get
             {
-                var tags = new System.Collections.Generic.List<VagTag>();
+                var tags = new List<VagTag>();
                 // The first tag is highlighted, because tags.Count is zero only on the first pass.
                 foreach (var tag in Profile.Tags) tags.Add(new VagTag(tag, tags.Count == 0));
                 return tags;
             }
         }
 
-        public System.Collections.Generic.IReadOnlyList<VagConfirmation> Confirmations => Profile.Confirmations;
+        public IReadOnlyList<VagConfirmation> Confirmations => Profile.Confirmations;
 
         /// <summary>
         /// The ABS module shows resolved MK60EC1 bytes instead of generic VIN parts.
@@ -113,12 +113,12 @@ namespace ElreRo.Desktop.VagCoding
         public string VehicleText =>
             _analysis is not null ? _analysis.Platform?.Name ?? VagCodingData.UnknownPlatform : "—";
 
-        public System.Collections.Generic.IReadOnlyList<VagCell> VinCells
+        public IReadOnlyList<VagCell> VinCells
         {
             get
             {
                 if (_analysis is null) return Array.Empty<VagCell>();
-                var cells = new System.Collections.Generic.List<VagCell>();
+                var cells = new List<VagCell>();
                 if (IsAbs)
                 {
                     foreach (var byte_ in _analysis.Vin.Mk60Bytes)
@@ -133,7 +133,7 @@ namespace ElreRo.Desktop.VagCoding
             }
         }
 
-        public System.Collections.Generic.IReadOnlyList<VagTag> ExpectedModules
+        public IReadOnlyList<VagTag> ExpectedModules
         {
             get
             {
@@ -145,7 +145,7 @@ namespace ElreRo.Desktop.VagCoding
                 {
                     return new[] { new VagTag("No platform module map found", true), new VagTag("Use VCDS evidence", false) };
                 }
-                var tags = new System.Collections.Generic.List<VagTag>(modules.Count);
+                var tags = new List<VagTag>(modules.Count);
                 // Highlights the entry whose code equals the selected module.
                 foreach (var module in modules) tags.Add(new VagTag(module, module == _module.Code));
                 return tags;
@@ -154,7 +154,7 @@ namespace ElreRo.Desktop.VagCoding
 
         public string CodingPreview => _analysis?.CodingPreview ?? "The coding appears here after the analysis.";
 
-        public System.Collections.Generic.IReadOnlyList<VagCell> CheckCells =>
+        public IReadOnlyList<VagCell> CheckCells =>
             _analysis?.CheckCells ?? Array.Empty<VagCell>();
 
         /// <summary>

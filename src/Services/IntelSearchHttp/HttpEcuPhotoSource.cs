@@ -39,7 +39,7 @@ namespace ElreRo.Desktop.Services.IntelSearchHttp
         /// <paramref name="credentials"/> on every call. A <paramref name="handler"/> is passed by tests and replaces
         /// the default handler.
         /// </summary>
-        public HttpEcuPhotoSource(EcuPhotoHttpSettings settings, IClientCredentialSource credentials, System.Net.Http.HttpMessageHandler? handler = null)
+        public HttpEcuPhotoSource(EcuPhotoHttpSettings settings, IClientCredentialSource credentials, HttpMessageHandler? handler = null)
         {
             _settings = settings ?? throw new ArgumentNullException(nameof(settings));
             _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
