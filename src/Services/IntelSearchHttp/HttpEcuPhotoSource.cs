@@ -46,10 +46,7 @@ namespace ElreRo.Desktop.Services.IntelSearchHttp
 
             // One FIXED client: the deadline is re-armed per operation, never by
             // replacing this object between calls.
-            _client = new HttpClient(handler ?? HttpIntelSearchService.CreateHandler(), disposeHandler: true)
-            {
-                Timeout = Timeout.InfiniteTimeSpan,
-            };
+            _client = ClientRequest.CreateClient(handler);
         }
 
         /// <summary>
